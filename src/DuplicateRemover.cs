@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using VNDBUtils;
 using MqCenCore;
-using VNDBUtils.VNDataStore;
+using static VNDBUtils.VNDataStore;
 using MqUtilsNET;
 
 namespace VNConfigUtils

@@ -12,6 +12,7 @@ namespace VNConfigUtils
 {
 	partial class ExcelHandler
 	{
+		private MqCensusSessionCore _session;
 		private int batchSize;
 		private int createFiles;
 		private string filepath;

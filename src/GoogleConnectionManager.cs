@@ -16,6 +16,7 @@ namespace VNConfigUtils
 {
     partial class GoogleConnectionManager
     {
+        MqCensusSessionCore _session;
         /// <summary>
         /// The fields are added only when LastNewTS is missing, so LastNewTS alone marks whether
         /// both timestamp fields exist. Reload runs after the add so the cached project sees the

@@ -5,6 +5,7 @@ namespace VNConfigUtils
 {
     partial class InteractiveHelper
     {
+        MqCensusSessionCore _session;
         public InteractiveHelper(MqCensusSessionCore session)
         {
             _session = session;

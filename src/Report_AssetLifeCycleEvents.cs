@@ -12,6 +12,9 @@ namespace VNConfigUtils
     partial class Report_AssetLifeCycleEvents
     {
         Report _baseReport;
+        VNProject _project;
+        VNProject _assetsProj;
+        MqCensusSessionCore _session;
 
         /// <summary>
         /// These indexes must match the column order of the table returned by the base report.

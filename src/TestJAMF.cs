@@ -8,6 +8,8 @@ namespace VNConfigUtils
 {
     internal partial class TestJAMF
     {
+        MqCensusSessionCore _session;
+        VNProject _assetProject;
         #region JAMF API Info
 
         const string DEVICES = "devices";

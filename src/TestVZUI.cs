@@ -4,7 +4,7 @@ using MqCenCore;
 using MqUtilsNET;
 using System.Windows.Forms;
 using VNDBUtils;
-using MqCenCore.VZClientVNS;
+using static MqCenCore.VZClientVNS;
 using Category = MqCenCore.VZClientVNS.Category;
 
 namespace VNConfigUtils
