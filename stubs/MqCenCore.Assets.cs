@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
-using System.Threading.Tasks;
 using MqUtilsNET;
 using VNDBUtils;
 
@@ -90,7 +88,7 @@ namespace MqCenCore
     public enum IntegrationSource { Windows = 1 }
     public enum GmailAssetActionTypes { Suspend = 1, Reset = 2, UnEnroll = 3 }
     public enum URLHostType { Our_Servers = 1 }
-    public enum ProjectID { Assets = VNProject.ProjTemplate.Asset }
+    public enum ProjectID { Assets = (int)VNProject.ProjTemplate.Asset }
     public enum DtsConfigId { ImportXLSXAssets = 1, ImportXLSXUsers = 2 }
     public enum DtsRecType { ImportScanindexesImportScanindexes = 1, ImportVerifyIndexesImportVerifyIndexes = 2 }
 

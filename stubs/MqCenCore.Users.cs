@@ -1,6 +1,5 @@
 // Stand-in for the product framework's MqCenCore user accounts: the records of the Users project (tblUser).
 using System;
-using System.Data;
 using System.Linq;
 using MqUtilsNET;
 using VNDBUtils;

@@ -17,6 +17,7 @@ namespace MqUtilsNET
 
         /// <summary>The open session's folder; the log goes to the current folder while it is null.</summary>
         internal static string Folder;
+        static readonly object Lock = new object();
 
         internal static string LogFile => Path.Combine(Folder ?? Environment.CurrentDirectory, "EventLog.txt");
 
@@ -30,7 +31,7 @@ namespace MqUtilsNET
         {
             string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\t{level}\t{mark}{text}";
             Console.WriteLine(line);
-            lock (typeof(MqEventLog))
+            lock (Lock)
                 File.AppendAllText(LogFile, line + Environment.NewLine);
         }
     }

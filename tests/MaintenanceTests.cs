@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using MqCenCore;
@@ -59,9 +60,9 @@ namespace VNConfigUtils.Tests
             values.Add(UserAccount.DtsFields.Full_Name, "Ann Lee");
             users.Records.Update(3, values);
 
-            Assert.Equal("Project: Asset\r\ntblDts: 2 records\r\ntblUser: 0 records\r\ntblRevisionHistory: 2 records\r\n\r\n" +
-                "Project: Users\r\ntblDts: 0 records\r\ntblUser: 1 records\r\ntblRevisionHistory: 1 records\r\n\r\n",
-                Diag_Database.GetLog(session).Replace("\n", "\r\n").Replace("\r\r", "\r"));
+            Assert.Equal(("Project: Asset\ntblDts: 2 records\ntblUser: 0 records\ntblRevisionHistory: 2 records\n\n" +
+                "Project: Users\ntblDts: 0 records\ntblUser: 1 records\ntblRevisionHistory: 1 records\n\n").Replace("\n", Environment.NewLine),
+                Diag_Database.GetLog(session));
         }
     }
 }
