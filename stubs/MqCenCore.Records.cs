@@ -187,17 +187,16 @@ namespace MqCenCore
                     store.NonQuery("ALTER TABLE " + Table + " ADD COLUMN [" + column + "] TEXT");
                     columns.Add(column);
                 }
-                string previous = Read(id, column);
+                var field = fields.GetField(value.Item1);
+                string previous = field.ConvertToChoiceNameIfNeeded(Read(id, column));
                 string current = MqCenUtils.IfNull(VNDataStore.DbValue(value.Item2));
-                if (previous == current)
+                if (previous == field.ConvertToChoiceNameIfNeeded(current))
                     continue;
                 store.NonQuery("UPDATE " + Table + " SET [" + column + "] = @p0 WHERE nID = @p1", current, id);
-                var field = fields.GetField(value.Item1);
                 new DtsRecHistoryChange(_project)
                 {
                     DtsRecordID = id, Revision = revision, FieldID = value.Item1.ID,
-                    PreviousValue = previous == "" ? "" : field.ConvertToChoiceNameIfNeeded(previous),
-                    NewValue = current == "" ? "" : field.ConvertToChoiceNameIfNeeded(current),
+                    PreviousValue = previous, NewValue = field.ConvertToChoiceNameIfNeeded(current),
                     UserName = _project.Session.GetUserName(), TimeStamp = DateTime.Now, Comment = value.Item3,
                     SourceIP = _project.Session.SessionContext.ClientIPAddress
                 }.Add();

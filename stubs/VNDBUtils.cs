@@ -220,11 +220,11 @@ CREATE TABLE IF NOT EXISTS tblQuery (nID INTEGER PRIMARY KEY, tName TEXT, tCondi
         public string Name { get; }
         public ChoiceValueCollection ChoiceValues => new ChoiceValueCollection(_choices());
 
-        /// <summary>A choice's ID becomes its name; any other value stays as it is.</summary>
+        /// <summary>A choice's ID becomes its name (an empty value is ID 0: a user field's None); any other value stays as it is.</summary>
         public string ConvertToChoiceNameIfNeeded(string value)
         {
-            int id;
-            if (!int.TryParse(value, out id))
+            int id = 0;
+            if (value != "" && !int.TryParse(value, out id))
                 return value;
             var choice = _choices().FirstOrDefault(c => c.Key == id);
             return choice.Value ?? value;
