@@ -301,7 +301,11 @@ namespace MqCenCore
 
         public List<DtsRecHistoryChange> Changes { get; private set; } = new List<DtsRecHistoryChange>();
 
-        static string In(int[] fieldIDs) => "nModifiedDtsFieldID IN (" + string.Join(",", fieldIDs) + ")";
+        /// <summary>The condition on the fields, whose IDs follow the first parameters (@p0, @p1) as values.</summary>
+        static string In(int[] fieldIDs) => "nModifiedDtsFieldID IN (" + string.Join(",", fieldIDs.Select((_, i) => "@p" + (i + 2))) + ")";
+
+        List<DtsRecHistoryChange> Select(string where, object p0, object p1, int[] fieldIDs) =>
+            DtsRecHistoryChange.Select(_project, where + " AND " + In(fieldIDs), new[] { p0, p1 }.Concat(fieldIDs.Cast<object>()).ToArray());
 
         /// <summary>
         /// Loads the changes dated from the given date, of one record (any when 0), to the given fields,
@@ -309,9 +313,8 @@ namespace MqCenCore
         /// </summary>
         public void Load(DateTime from, int recordID, int[] fieldIDs, string condition = null, int maxCount = 0)
         {
-            string where = "dDate >= @p0 AND " + In(fieldIDs) + (recordID > 0 ? " AND nRecordID = " + recordID : "")
-                + (string.IsNullOrWhiteSpace(condition) ? "" : " AND (" + condition + ")");
-            Changes = DtsRecHistoryChange.Select(_project, where, from);
+            string where = "dDate >= @p0 AND (@p1 = 0 OR nRecordID = @p1)" + (string.IsNullOrWhiteSpace(condition) ? "" : " AND (" + condition + ")");
+            Changes = Select(where, from, recordID, fieldIDs);
             if (maxCount > 0)
                 Changes = Changes.Take(maxCount).ToList();
         }
@@ -321,11 +324,11 @@ namespace MqCenCore
 
         /// <summary>The record's first change to one of the fields in that revision or a later one.</summary>
         public DtsRecHistoryChange GetOldestChangeGTERevision(int recordID, int revision, int[] fieldIDs) =>
-            DtsRecHistoryChange.Select(_project, "nRecordID = @p0 AND nRevisionNumber >= @p1 AND " + In(fieldIDs), recordID, revision).FirstOrDefault();
+            Select("nRecordID = @p0 AND nRevisionNumber >= @p1", recordID, revision, fieldIDs).FirstOrDefault();
 
         /// <summary>The latest change before the date that set one of the fields to the value.</summary>
         public DtsRecHistoryChange GetMostRecentBeforeDate_FieldChangedToValue(DateTime date, int[] fieldIDs, string value) =>
-            DtsRecHistoryChange.Select(_project, "dDate < @p0 AND tCurrentValue = @p1 AND " + In(fieldIDs), date, value)
+            Select("dDate < @p0 AND tCurrentValue = @p1", date, value, fieldIDs)
                 .OrderBy(c => c.TimeStamp).LastOrDefault();
     }
 
@@ -341,20 +344,19 @@ namespace MqCenCore
             _recordID = recordID;
         }
 
-        List<DtsRecHistoryChange> Changes(string condition, params object[] values) =>
-            DtsRecHistoryChange.Select(_project, "nRecordID = " + _recordID + (string.IsNullOrWhiteSpace(condition) ? "" : " AND (" + condition + ")"), values);
+        List<DtsRecHistoryChange> Changes(string condition) =>
+            DtsRecHistoryChange.Select(_project, "nRecordID = @p0" + (string.IsNullOrWhiteSpace(condition) ? "" : " AND (" + condition + ")"), _recordID);
 
         /// <summary>The latest change to any field that meets the condition text, or null.</summary>
         public DtsRecHistoryChange GetMostRecentChange(string condition) => Changes(condition).LastOrDefault();
 
         /// <summary>The latest change to the field that meets the condition text, or null.</summary>
-        public DtsRecHistoryChange GetMostRecentChange(DeclaredDtsField field, string condition) =>
-            Changes("nModifiedDtsFieldID = " + field.ID + (string.IsNullOrWhiteSpace(condition) ? "" : " AND (" + condition + ")")).LastOrDefault();
+        public DtsRecHistoryChange GetMostRecentChange(DeclaredDtsField field, string condition) => Changes(condition).LastOrDefault(c => c.FieldID == field.ID);
 
         /// <summary>The revision of the latest change to the field, or 0.</summary>
-        public int LastRevisionNumber(int fieldID) => Changes("nModifiedDtsFieldID = @p0", fieldID).Select(c => c.Revision).DefaultIfEmpty(0).Max();
+        public int LastRevisionNumber(int fieldID) => Changes(null).Where(c => c.FieldID == fieldID).Select(c => c.Revision).DefaultIfEmpty(0).Max();
 
         public List<DtsRecHistoryChange> QueryChanges(int revision, DeclaredDtsField field) =>
-            Changes("nRevisionNumber = @p0 AND nModifiedDtsFieldID = @p1", revision, field.ID);
+            Changes(null).Where(c => c.Revision == revision && c.FieldID == field.ID).ToList();
     }
 }
