@@ -140,12 +140,14 @@ namespace MqCenCore
             return IDs(where, 0, values);
         }
 
-        public int[] GetIDs(DeclaredDtsField field, string value) =>
-            HasColumn(field.Name) ? IDs(" WHERE [" + field.Name + "] = @p0", 0, value) : new int[0];
+        /// <summary>The records whose column holds the value; none where no record has the column yet.</summary>
+        int[] IDsWithValue(string column, string value, int maxCount) =>
+            HasColumn(column) ? IDs(" WHERE [" + column + "] = @p0", maxCount, value) : new int[0];
+
+        public int[] GetIDs(DeclaredDtsField field, string value) => IDsWithValue(field.Name, value, 0);
 
         /// <summary>The first record whose field holds the value, or 0.</summary>
-        public int GetID(Field field, string value) =>
-            HasColumn(field.Name) ? IDs(" WHERE [" + field.Name + "] = @p0", 1, value).FirstOrDefault() : 0;
+        public int GetID(Field field, string value) => IDsWithValue(field.Name, value, 1).FirstOrDefault();
 
         public void Update(int id, FieldValueCollection values) => Write(id, values);
 
@@ -163,7 +165,7 @@ namespace MqCenCore
 
         public VNProject.VNRecord GetContainer(int id) => throw new NotImplementedException();
 
-        bool HasColumn(string column) => Store.Columns(Table).Contains(column, StringComparer.OrdinalIgnoreCase);
+        internal bool HasColumn(string column) => Store.Columns(Table).Contains(column, StringComparer.OrdinalIgnoreCase);
 
         internal string Read(int id, string column) =>
             HasColumn(column) ? MqCenUtils.IfNull(Store.Scalar("SELECT [" + column + "] FROM " + Table + " WHERE nID = @p0", id)) : "";

@@ -91,7 +91,7 @@ namespace MqCenCore
             return rows.Count == 0 ? null : Get(MqCenUtils.IfNullL(rows[0][0]));
         }
 
-        bool Has(string column) => Users.DataStore().Columns("tblUser").Contains(column, StringComparer.OrdinalIgnoreCase);
+        bool Has(string column) => Users.Records.HasColumn(column);
 
         /// <summary>The first account whose full name or user name is the name (every account is a VIZOR account).</summary>
         public UserAccount FirstWithName(string name, UserAccount.SecurityType securityType) =>
