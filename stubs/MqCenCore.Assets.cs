@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using MqUtilsNET;
 using VNDBUtils;
 
@@ -55,7 +56,14 @@ namespace MqCenCore
         public string AssetTag => DtsRecAsset.GetFieldValueS(DtsFields.AssetTag);
         public int IntegrationSource => DtsRecAsset.GetFieldValueL(DtsFields.IntegrationSource);
 
-        public void Assign(UserAccount user, string comment) => throw new NotImplementedException();
+        /// <summary>Allocates the asset to the user and sets its status to Assigned, in one record update.</summary>
+        public void Assign(UserAccount user, string comment)
+        {
+            var values = DtsRecAsset.FieldValuesToSave();
+            values.Add(DtsFields.Allocated_To_Person, user.ID, comment);
+            values.Add(DtsFields.Status, StatusLifeCycle.Assigned, comment);
+            DtsRecAsset.Update(values);
+        }
     }
 
     /// <summary>The assets of the session's assets project.</summary>
@@ -66,8 +74,17 @@ namespace MqCenCore
         readonly MqCensusSessionCore _session;
         internal AssetCollection(MqCensusSessionCore session) { _session = session; }
 
-        public Asset GetAsset(int id) => throw new NotImplementedException();
-        public Asset FindFirstWithSerialNumber(string serialNumber, int x, FieldsSetEnum fieldsSet) => throw new NotImplementedException();
+        VNProject Project => _session.Projects.Get(VNProject.ProjTemplate.Asset);
+
+        /// <summary>The asset with that ID, or null when the assets project has no such record.</summary>
+        public Asset GetAsset(int id) => Project.Records.GetRecord(id) == null ? null : new Asset(Project, id);
+
+        /// <summary>The first asset with that serial number, or null.</summary>
+        public Asset FindFirstWithSerialNumber(string serialNumber, int x, FieldsSetEnum fieldsSet)
+        {
+            int id = Project.Records.GetIDs(Asset.DtsFields.SerialNumber, serialNumber).FirstOrDefault();
+            return id == 0 ? null : new Asset(Project, id);
+        }
     }
 
     public class AssetAutoAllocator
@@ -119,13 +136,6 @@ namespace MqCenCore
         }
     }
 
-    public class ConfigurationItemCollection
-    {
-        internal ConfigurationItemCollection(MqCensusSessionCore session) { }
-        public int[] GetAzureIntegrationIDs() => throw new NotImplementedException();
-        public int[] GetGoogleIntegrationIDs() => throw new NotImplementedException();
-    }
-
     public class HDTicket
     {
         public static class DtsFields
@@ -150,63 +160,6 @@ namespace MqCenCore
     public static class FilterFormula
     {
         public static string BuildListOfIDs(int[] ids) => throw new NotImplementedException();
-    }
-
-    public static class BusinessRuleGroup
-    {
-        public static void DisableRules_Action_GoogleDeprovision(MqCensusSessionCore session) => throw new NotImplementedException();
-    }
-
-    public class ConfigurationSetup
-    {
-        public ConfigurationSetup(VNProject project) { }
-        public void Setup_LogFields() => throw new NotImplementedException();
-    }
-
-    public class ResourcesSetup
-    {
-        public ResourcesSetup(VNProject project) { }
-        public void Setup_Query_AutoStatus_Retired() => throw new NotImplementedException();
-    }
-
-    public class UsersSetupData
-    {
-        public UsersSetupData(VNProject project) { }
-        public void CreateUsers() => throw new NotImplementedException();
-    }
-
-    public class SetupParams { }
-
-    public class UsersSetup
-    {
-        public UsersSetup(VNProject project) { }
-        public void Setup(SetupParams parameters) => throw new NotImplementedException();
-    }
-
-    public class ImportLogger
-    {
-        public void Clear() => throw new NotImplementedException();
-        public void LogInformation(string message, MqEventLog.EventLogLevel level) => throw new NotImplementedException();
-    }
-
-    public class ImportRule
-    {
-        public enum ImportEntityType { Asset, Assets, User, Users }
-        public enum ImportNewItemsAndSyncEnum { OnlyUpdateExistingItems }
-        public enum SourceSystemType { MsGraph, JamfSchool }
-
-        public DtsRecord DtsRecord => throw new NotImplementedException();
-        public int ID => throw new NotImplementedException();
-        public ImportLogger Logger => throw new NotImplementedException();
-        public bool SyncUsers => throw new NotImplementedException();
-    }
-
-    public static class ImportRuleCollection
-    {
-        public static ImportRule Get(int id, MqCensusSessionCore session) => throw new NotImplementedException();
-        public static ImportRule GetFirstEnabled(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, MqCensusSessionCore session) => throw new NotImplementedException();
-        public static List<ImportRule> Load(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, MqCensusSessionCore session) => throw new NotImplementedException();
-        public static List<ImportRule> LoadEnabled(ImportRule.ImportEntityType entityType, ImportRule.SourceSystemType source, MqCensusSessionCore session) => throw new NotImplementedException();
     }
 
     public class LocationBase
@@ -237,62 +190,10 @@ namespace MqCenCore
         public int FieldID { get; set; }
     }
 
-    public static class Reference
-    {
-        public static void TestCOM(string progID) => throw new NotImplementedException();
-    }
-
-    public class Report
-    {
-        public enum Format { CSV, CommaSeparatedValue }
-
-        public class ReportParams
-        {
-            public ConditionExpressionCollection AdditionalConditions { get; set; }
-            public Format Format { get; set; }
-            public bool TimestampName { get; set; }
-        }
-
-        public string Caption => throw new NotImplementedException();
-        public VNProject Project => throw new NotImplementedException();
-        public string GenerateFile(ReportParams parameters) => throw new NotImplementedException();
-        public string GetGeneratedFilePath(Format format, bool timestampName) => throw new NotImplementedException();
-        public DataTable GetReportData(ReportParams parameters) => throw new NotImplementedException();
-    }
-
-    public class ReportCollection
-    {
-        internal ReportCollection(VNProject project) { }
-        public Report GetFirstWithCaption(string caption) => throw new NotImplementedException();
-    }
-
-    public class RESTRequestObjects
-    {
-        public class Param
-        {
-            public string ID { get; set; }
-            public string Val { get; set; }
-        }
-    }
-
     public class Role
     {
         public Role(VNProject.VNRecord record) { }
         public void ApplyAssetProvisioningRulesToUsers() => throw new NotImplementedException();
-    }
-
-    public class SystemNotification
-    {
-        public class SystemNotificationParams
-        {
-            public VZClientVNS.Category Category { get; set; }
-            public VZClientVNS.Subcategory Subcategory { get; set; }
-            public string Summary { get; set; }
-            public string Description { get; set; }
-        }
-
-        public SystemNotification(MqCensusSessionCore session) { }
-        public void Send(SystemNotificationParams parameters) => throw new NotImplementedException();
     }
 
     public class VZClientVNS
@@ -301,16 +202,6 @@ namespace MqCenCore
         public enum Subcategory { Not_Specified, Setups }
 
         public void SubmitTicket(string url, string summary, string description, Category category, Subcategory subcategory) => throw new NotImplementedException();
-    }
-
-    public class WebView
-    {
-        public enum ViewID { Operator, VNAsset_Home }
-    }
-
-    public static class VirtualDir
-    {
-        public static string GetDefVDForView(WebView.ViewID view) => throw new NotImplementedException();
     }
 
     public class VNAssetType { }

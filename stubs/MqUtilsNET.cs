@@ -180,28 +180,4 @@ namespace MqUtilsNET
             MqEventLog.LogInformation($"Profiler: {_name} took {_watch.ElapsedMilliseconds} ms");
         }
     }
-
-    public class HTTPClient
-    {
-        public class HTTPItem
-        {
-            public string Name { get; set; }
-            public string Value { get; set; }
-        }
-
-        public HTTPClient(string baseURL) { BaseURL = baseURL; }
-        public string BaseURL { get; set; }
-        public bool SaveResponseCookie { get; set; }
-        public void AddParameter(string name, string value) => throw new NotImplementedException();
-        public string Get(string resource, ref HttpStatusCode statusCode, params HTTPItem[] items) => throw new NotImplementedException();
-        public T Post<T>(string resource, ref HttpStatusCode statusCode) => throw new NotImplementedException();
-        public string Post(string resource, object data, ref HttpStatusCode statusCode) => throw new NotImplementedException();
-    }
-
-    public class URI
-    {
-        public URI(string url) => throw new NotImplementedException();
-        public static string Combine(string[] parts) => throw new NotImplementedException();
-        public string GetSubDomain() => throw new NotImplementedException();
-    }
 }
