@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
 using MqUtilsNET;
 using VNDBUtils;
@@ -201,7 +202,16 @@ namespace MqCenCore
         public enum Category { VIZOR_Help, Web_Gateway_and_Mail_IIS_Server }
         public enum Subcategory { Not_Specified, Setups }
 
-        public void SubmitTicket(string url, string summary, string description, Category category, Subcategory subcategory) => throw new NotImplementedException();
+        /// <summary>Stores the ticket as a row of tblTicket in the Configuration database of the log's (the open session's) folder, and logs it.</summary>
+        public void SubmitTicket(string url, string summary, string description, Category category, Subcategory subcategory)
+        {
+            var store = new VNDataStore(Path.Combine(Path.GetDirectoryName(MqEventLog.LogFile), VNProject.ProjTemplate.Configuration + ".db"));
+            store.NonQuery("CREATE TABLE IF NOT EXISTS tblTicket (nID INTEGER PRIMARY KEY, tURL TEXT, tSummary TEXT, tDescription TEXT, " +
+                "tCategory TEXT, tSubcategory TEXT, dDate TEXT)");
+            store.NonQuery("INSERT INTO tblTicket (tURL, tSummary, tDescription, tCategory, tSubcategory, dDate) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                url, summary, description, category.ToString(), subcategory.ToString(), DateTime.Now);
+            MqEventLog.LogInformation("Ticket submitted to " + url + " (" + category + " / " + subcategory + "): " + summary);
+        }
     }
 
     public class VNAssetType { }

@@ -286,8 +286,30 @@ namespace MqCenCore
                 TimeStamp = date;
         }
 
+        /// <summary>
+        /// Sets the field of the change's record back to the change's previous value (a choice by its ID), unless a later
+        /// change to the field was made by someone other than user; msg says what is done, or in simulation what would be,
+        /// and nothing is written then. True when it wrote.
+        /// </summary>
         public static bool RevertStatusToASpecificChange_IfNotChangedByUser(DeclaredDtsField field, DtsRecHistoryChange change, bool runSimulation,
-            string user, ref string msg, VNProject project, bool x) => throw new NotImplementedException();
+            string user, ref string msg, VNProject project, bool x)
+        {
+            string record = "Record " + change.DtsRecordID + ": " + field.Name;
+            var later = Select(project, "nRecordID = @p0 AND nModifiedDtsFieldID = @p1 AND nRevisionNumber > @p2 AND tName <> @p3",
+                change.DtsRecordID, field.ID, change.Revision, user).FirstOrDefault();
+            if (later != null)
+            {
+                msg += record + " left as it is: changed later by " + later.UserName + " in revision " + later.Revision + "\n";
+                return false;
+            }
+            msg += record + (runSimulation ? " would be" : " is") + " set back to '" + change.PreviousValue + "'\n";
+            if (runSimulation)
+                return false;
+            int choice = project.Fields.GetField(field).ChoiceID(change.PreviousValue);
+            var values = new FieldValueCollection(project);
+            values.Add(field, choice != 0 ? (object)choice : change.PreviousValue);
+            return project.Records.Write(change.DtsRecordID, values);
+        }
 
         internal static List<DtsRecHistoryChange> Select(VNProject project, string where, params object[] values) =>
             project.DataStore().Table("SELECT * FROM tblRevisionHistory WHERE " + where + " ORDER BY nRecordID, nRevisionNumber, nID", values).Rows
