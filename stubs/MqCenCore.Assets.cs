@@ -95,8 +95,36 @@ namespace MqCenCore
             public int AssignAfterConsecutiveLogons { get; set; }
         }
 
-        public AssetAutoAllocator(VNProject project) { }
-        public void AssignFromRecentUser(Asset asset, AutoAssignParams parameters) => throw new NotImplementedException();
+        readonly VNProject _project;
+        public AssetAutoAllocator(VNProject project) { _project = project; }
+
+        /// <summary>
+        /// Once the asset's RecentUsers value has stood AssignAfterConsecutiveDays days (0: at once), assigns the asset to
+        /// the first of those addresses (split at white space) whose name part, before the @, is a user account's UserName.
+        /// </summary>
+        public void AssignFromRecentUser(Asset asset, AutoAssignParams parameters)
+        {
+            string recentUsers = asset.DtsRecAsset.GetFieldValueS(Asset.DtsFields.RecentUsers);
+            if (StoodSince(asset, recentUsers) > DateTime.Now.AddDays(-parameters.AssignAfterConsecutiveDays))
+                return;
+            var users = _project.Session.Projects.GetUsersProject().Records;
+            int userID = recentUsers.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+                .Select(address => users.GetIDs(UserAccount.DtsFields.UserName, address.Split('@')[0]).FirstOrDefault())
+                .FirstOrDefault(id => id != 0);
+            if (userID != 0)
+                asset.Assign(_project.Session.UserAccounts.Get(userID), "Assigned from recent user");
+        }
+
+        /// <summary>When the value took effect: the oldest of the latest RecentUsers changes that all set it; now when none did.</summary>
+        DateTime StoodSince(Asset asset, string value)
+        {
+            var history = new DtsRecHistoryQuery(_project);
+            history.Load(DateTime.MinValue, asset.ID, new[] { Asset.DtsFields.RecentUsers.ID });
+            DateTime since = DateTime.Now;
+            foreach (var change in Enumerable.Reverse(history.Changes).TakeWhile(c => c.NewValue == value))
+                since = change.TimeStamp;
+            return since;
+        }
     }
 
     public enum AssetStatus { Active = 1, InUse = 2 }
@@ -141,25 +169,44 @@ namespace MqCenCore
         public static class DtsFields
         {
             public static readonly DeclaredDtsField Submitted_Date = new DeclaredDtsField(401, "Submitted_Date");
+            /// <summary>A choice named by a percentage of the cost, e.g. 150%.</summary>
+            public static readonly DeclaredDtsField ChargeFormula = new DeclaredDtsField(402, "ChargeFormula");
+            public static readonly DeclaredDtsField ChargeableCost = new DeclaredDtsField(403, "ChargeableCost");
         }
 
-        public HDTicket(DtsRecord record) { }
-        public void UpdateChargeableCost(int cost) => throw new NotImplementedException();
+        readonly DtsRecord _record;
+        public HDTicket(DtsRecord record) { _record = record; }
+
+        /// <summary>Writes ChargeableCost: the cost times the percentage that names the ticket's ChargeFormula choice (none: 0).</summary>
+        public void UpdateChargeableCost(int cost)
+        {
+            string formula = _record.Project.Fields.GetField(DtsFields.ChargeFormula).ConvertToChoiceNameIfNeeded(_record.GetFieldValueS(DtsFields.ChargeFormula));
+            _record.UpdateField(DtsFields.ChargeableCost, cost * MqCenUtils.IfNullL(formula.TrimEnd('%')) / 100, "Charge formula " + formula);
+        }
     }
 
     public class ApplicationSetup
     {
-        public void CreateChoiceTable_ChargeFormula(MqCensusSessionCore session) => throw new NotImplementedException();
+        /// <summary>Adds to the help desk project's ChargeFormula field those of the choices 0%, 50%, 100% and 150% it lacks.</summary>
+        public void CreateChoiceTable_ChargeFormula(MqCensusSessionCore session)
+        {
+            var store = session.Projects.GetHelpDeskProject().DataStore();
+            foreach (string name in new[] { "0%", "50%", "100%", "150%" })
+                store.NonQuery("INSERT INTO tblPossibleValue (nFieldID, tName) SELECT @p0, @p1 WHERE NOT EXISTS " +
+                    "(SELECT 1 FROM tblPossibleValue WHERE nFieldID = @p0 AND tName = @p1 AND nRuleID IS NULL)", HDTicket.DtsFields.ChargeFormula.ID, name);
+        }
     }
 
     public static class BuiltInMacro
     {
-        public static string BuildMacroName(string macro, string arg) => throw new NotImplementedException();
+        /// <summary>A macro with its argument as a formula writes it: [macro:argument].</summary>
+        public static string BuildMacroName(string macro, string arg) => "[" + macro + ":" + arg + "]";
     }
 
     public static class FilterFormula
     {
-        public static string BuildListOfIDs(int[] ids) => throw new NotImplementedException();
+        /// <summary>The IDs as a filter formula lists them: comma-separated, in the given order.</summary>
+        public static string BuildListOfIDs(int[] ids) => string.Join(",", ids);
     }
 
     public class LocationBase
@@ -172,14 +219,27 @@ namespace MqCenCore
         public string RoomSubLocation { get; set; }
     }
 
+    /// <summary>A location: a choice of a location field.</summary>
     public class VNLocation
     {
-        public string ResolveFullName() => throw new NotImplementedException();
+        readonly string _name;
+        internal VNLocation(string name) { _name = name; }
+
+        /// <summary>The choice's name.</summary>
+        public string ResolveFullName() => _name;
     }
 
     public class LocationCollection
     {
-        public VNLocation FindBestMatchFromExternalLocation(LocationBase location, Field field, bool x) => throw new NotImplementedException();
+        /// <summary>The field's choice whose name holds the most of the location's non-empty parts (at least one), or null.</summary>
+        public VNLocation FindBestMatchFromExternalLocation(LocationBase location, Field field, bool x)
+        {
+            var parts = new[] { location.Country, location.City, location.Building_School, location.Floor, location.Room, location.RoomSubLocation }
+                .Where(p => !string.IsNullOrEmpty(p)).ToList();
+            var best = field.ChoiceValues.Names.Select(n => new { Name = n, Score = parts.Count(n.Contains) })
+                .Where(c => c.Score > 0).OrderByDescending(c => c.Score).FirstOrDefault();
+            return best == null ? null : new VNLocation(best.Name);
+        }
     }
 
     public class MappedField
@@ -190,10 +250,29 @@ namespace MqCenCore
         public int FieldID { get; set; }
     }
 
+    /// <summary>A role: a record of the asset provisioning project, whose Category names the users it holds and AssetType what they get.</summary>
     public class Role
     {
-        public Role(VNProject.VNRecord record) { }
-        public void ApplyAssetProvisioningRulesToUsers() => throw new NotImplementedException();
+        readonly DtsRecord _record;
+        public Role(VNProject.VNRecord record) { _record = (DtsRecord)record; }
+
+        /// <summary>
+        /// Gives each user whose Category is the role's and who holds no asset of the role's AssetType the first asset of that
+        /// type that is available for assignment and allocated to no one.
+        /// </summary>
+        public void ApplyAssetProvisioningRulesToUsers()
+        {
+            var session = _record.Project.Session;
+            var assets = session.Projects.GetResourcesProject().Records.GetIDs(Asset.DtsFields.AssetType, _record.GetFieldValueS(Asset.DtsFields.AssetType));
+            var users = session.Projects.GetUsersProject().Records.GetIDs(UserAccount.DtsFields.Category, _record.GetFieldValueS(UserAccount.DtsFields.Category));
+            foreach (int userID in users)
+            {
+                var ofType = assets.Select(session.AssetCollection.GetAsset).ToList();
+                var free = ofType.FirstOrDefault(a => a.Status == AssignmentStatus.Available_for_Assignment && a.AllocatedToPerson == UserMacros.None.ID);
+                if (free != null && !ofType.Any(a => a.AllocatedToPerson == userID))
+                    free.Assign(session.UserAccounts.Get(userID), "Asset provisioning role " + _record.ID);
+            }
+        }
     }
 
     public class VZClientVNS

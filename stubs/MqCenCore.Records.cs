@@ -163,7 +163,8 @@ namespace MqCenCore
                 Store.NonQuery("DELETE FROM " + Table + " WHERE nID = @p0", id);
         }
 
-        public VNProject.VNRecord GetContainer(int id) => throw new NotImplementedException();
+        /// <summary>The container record with that ID, or null.</summary>
+        public VNProject.VNRecord GetContainer(int id) => GetRecord(id);
 
         internal bool HasColumn(string column) => Store.Columns(Table).Contains(column, StringComparer.OrdinalIgnoreCase);
 

@@ -108,7 +108,15 @@ namespace MqCenCore
 
         public class VNRecord : VNDBUtils.VNRecord
         {
-            public void ExecuteRuleActions(int ruleID) => throw new NotImplementedException();
+            /// <summary>Writes to the record, in one update, the values that the rule's actions (tblRuleAction rows: declared field ID, value) set.</summary>
+            public void ExecuteRuleActions(int ruleID)
+            {
+                var record = (DtsRecord)this;
+                var values = record.FieldValuesToSave();
+                foreach (DataRow action in record.Project.DataStore().Table("SELECT nFieldID, tValue FROM tblRuleAction WHERE nRuleID = @p0 ORDER BY nID", ruleID).Rows)
+                    values.Add(DeclaredDtsField.All().First(f => f.ID == MqCenUtils.IfNullL(action[0])), action[1], "Rule " + ruleID);
+                record.Update(values);
+            }
         }
 
         readonly VNDataStore _store;

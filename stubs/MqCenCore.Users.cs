@@ -1,6 +1,7 @@
 // Stand-in for the product framework's MqCenCore user accounts: the records of the Users project (tblUser).
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MqUtilsNET;
 using VNDBUtils;
 
@@ -49,6 +50,7 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Category = new DeclaredDtsField(505, "Category");
             public static readonly DeclaredDtsField EmployeeID = new DeclaredDtsField(506, "EmployeeID");
             internal static readonly DeclaredDtsField UserName = new DeclaredDtsField(507, "UserName");
+            internal static readonly DeclaredDtsField WorkTeam = new DeclaredDtsField(530, "WorkTeam");
         }
 
         public static class BuiltinUsers
@@ -70,7 +72,9 @@ namespace MqCenCore
         public string Name => GetFieldValueS(DtsFields.UserName);
         public string FullName => GetFieldValueS(DtsFields.Full_Name);
 
-        public string ResolveFormula(string formula, object a, int b, int c) => throw new NotImplementedException();
+        /// <summary>Replaces each [work team members:team] macro of the formula with the list of IDs of the users whose WorkTeam is that team.</summary>
+        public string ResolveFormula(string formula, object a, int b, int c) =>
+            Regex.Replace(formula, @"\[work team members:([^\]]*)\]", m => FilterFormula.BuildListOfIDs(Project.Records.GetIDs(DtsFields.WorkTeam, m.Groups[1].Value)));
 
         public static bool ValueIsEmptyOrNone(string value) => string.IsNullOrWhiteSpace(value) || value == UserMacros.None.Name;
     }

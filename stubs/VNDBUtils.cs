@@ -24,6 +24,7 @@ CREATE TABLE IF NOT EXISTS tblDtsFields (nID INTEGER PRIMARY KEY, tName TEXT, tT
 CREATE TABLE IF NOT EXISTS tblTabs (nID INTEGER PRIMARY KEY, tSubFormName TEXT);
 CREATE TABLE IF NOT EXISTS tblRule (nID INTEGER PRIMARY KEY, tName TEXT);
 CREATE TABLE IF NOT EXISTS tblRuleCondition (nID INTEGER PRIMARY KEY, nRuleID INTEGER, nFieldID INTEGER, tValue TEXT);
+CREATE TABLE IF NOT EXISTS tblRuleAction (nID INTEGER PRIMARY KEY, nRuleID INTEGER, nFieldID INTEGER, tValue TEXT);
 CREATE TABLE IF NOT EXISTS tblPossibleValue (nID INTEGER PRIMARY KEY, nRuleID INTEGER, nFieldID INTEGER, tName TEXT);
 CREATE TABLE IF NOT EXISTS tblUIElement_Rule (nID INTEGER PRIMARY KEY, nRuleID INTEGER, tElement TEXT);
 CREATE TABLE IF NOT EXISTS tblQuery (nID INTEGER PRIMARY KEY, tName TEXT, tCondition TEXT);";
@@ -238,6 +239,7 @@ CREATE TABLE IF NOT EXISTS tblQuery (nID INTEGER PRIMARY KEY, tName TEXT, tCondi
         readonly List<KeyValuePair<int, string>> _choices;
         internal ChoiceValueCollection(List<KeyValuePair<int, string>> choices) { _choices = choices; }
         public string GetName(int index) => _choices[index].Value;
+        internal IEnumerable<string> Names => _choices.Select(c => c.Value);
     }
 
     /// <summary>A row of a project's main table.</summary>
