@@ -394,9 +394,9 @@ namespace RecordImporter
         readonly MqCensusSessionCore _session;
         public UserImportRule(MqCensusSessionCore session, ImportRule rule) { _session = session; }
 
-        /// <summary>Logs the rule's Google groups that its users belong to.</summary>
+        /// <summary>Logs the e-mail addresses of the rule's Google groups.</summary>
         public void UpdateGroups(ImportRule rule) =>
-            rule.Logger.LogInformation("Google groups of the users: " + string.Join(", ", GoogleDirectory.Rows(_session, rule.ID, GoogleDirectory.Groups).Select(g => g["Email"])),
+            rule.Logger.LogInformation("Google groups: " + string.Join(", ", GoogleDirectory.Rows(_session, rule.ID, GoogleDirectory.Groups).Select(g => g["Email"])),
                 MqEventLog.EventLogLevel.Information);
     }
 }
