@@ -112,7 +112,8 @@ namespace VNConfigUtils
                     case "Log all groups": new GoogleConnectionManager(_session).LogAllGroups(); break;
                     case "Device details":
                         bool found = new GoogleConnectionManager(_session).GetAssetDetailsFromGoogle(Ask("Serial number"), out var device);
-                        MessageBox.Show(found ? device.ToString() : "Not found");
+                        MessageBox.Show(found ? string.Join(Environment.NewLine, device.SerialNumber, device.Status, device.OrgUnitPath, device.AnnotatedUser,
+                            device.AnnotatedAssetId, device.AnnotatedLocation, device.Notes) : "Not found");
                         break;
                     case "Sync assets updated since": new GoogleConnectionManager(_session).SyncAssetsUpdatedSince(AskDate("Updated since")); break;
                     case "Execute pending actions": new GoogleConnectionManager(_session).ExecutePendingActions(); break;

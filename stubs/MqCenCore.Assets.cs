@@ -11,7 +11,7 @@ namespace MqCenCore
 {
     public class AssetBase
     {
-        public enum SourceType { GoogleChromeOsDevice = 1 }
+        public enum SourceType { GoogleChromeOsDevice = 3 }
     }
 
     /// <summary>An asset record of the assets project.</summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -142,19 +141,9 @@ namespace VNConfigUtils.Tests
                 "SELECT nID || ':' || IFNULL(Allocated_To_Person, '') || ':' || IFNULL(Status, '') || ':' || IFNULL(Notes, '') FROM tblDts ORDER BY nID"));
         }
 
-        static Process _xvfb;
-
-        /// <summary>Types the text into the next WinForms box that opens and presses its OK button; starts a display with xvfb-run when none is set.</summary>
+        /// <summary>Types the text into the next WinForms box that opens and presses its OK button (needs a display: the tests run in xvfb-run).</summary>
         static void AnswerNextBox(string text)
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-            {
-                // The display lives until this process ends: then the pipe closes, read returns and xvfb-run stops Xvfb.
-                _xvfb = Process.Start(new ProcessStartInfo("xvfb-run", "-a sh -c \"echo $DISPLAY; echo $XAUTHORITY; read x\"")
-                    { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-                Environment.SetEnvironmentVariable("DISPLAY", _xvfb.StandardOutput.ReadLine());
-                Environment.SetEnvironmentVariable("XAUTHORITY", _xvfb.StandardOutput.ReadLine());
-            }
             new Thread(() =>
             {
                 Form box;

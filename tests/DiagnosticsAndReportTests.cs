@@ -54,7 +54,7 @@ namespace VNConfigUtils.Tests
             Assert.Equal("1:administrator,2:issueagent,3:vsupport,4:helpdesk.analyst,5:brenda.waters,6:chris.hubbard,7:daniel.ambler,8:donald.nathan,9:robert.green",
                 Rows("SELECT nID || ':' || UserName FROM tblUser ORDER BY nID"));
             Assert.Equal("9", Rows("SELECT COUNT(*) FROM tblRevisionHistory"));
-            Assert.Equal("501,502,503,504,505,506,507", Rows("SELECT nID FROM tblDtsFields ORDER BY nID"));
+            Assert.Equal("501,502,503,504,505,506,507,530", Rows("SELECT nID FROM tblDtsFields ORDER BY nID"));
             Assert.Equal(5, session.UserAccounts.FirstWithAnyKey("brenda.waters").ID);
             Assert.Equal("0", Rows("SELECT COUNT(EmployeeID) FROM tblUser"));
         }

@@ -93,7 +93,7 @@ namespace VNConfigUtils.Tests
             _manager.Sync_NoWeb(0, ImportRule.ImportEntityType.Asset);
 
             int id = _session.AssetCollection.FindFirstWithSerialNumber("S1", 314, AssetCollection.FieldsSetEnum.NecessaryCustomFields).ID;
-            Assert.Equal(new[] { "ACTIVE", "/Students", ann.ToString(), "T-1", "Room 4", "Cracked lid", "5", "1" },
+            Assert.Equal(new[] { "ACTIVE", "/Students", ann.ToString(), "T-1", "Room 4", "Cracked lid", "5", "3" },
                 new[] { Asset.DtsFields.Google_Status, Asset.DtsFields.Organizational_Unit, Asset.DtsFields.Allocated_To_Person, Asset.DtsFields.AssetTag,
                     Asset.DtsFields.Location, Asset.DtsFields.Notes, Asset.DtsFields.IntegrationSource, Asset.DtsFields.Source_Type }.Select(f => Value(id, f)));
             Assert.Equal("1", Value(3, Asset.DtsFields.To_Be_Deleted));
