@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Google.Apis.Admin.Directory.directory_v1.Data;
 using GSuiteAPI;
@@ -455,20 +454,8 @@ namespace MqCenCore
         readonly VNProject _project;
         public UsersSetupData(VNProject project) { _project = project; }
 
-        /// <summary>Creates the built-in users that the Users project lacks, by their IDs, full name as user name.</summary>
-        public void CreateUsers()
-        {
-            var missing = typeof(UserAccount.BuiltinUsers).GetFields(BindingFlags.Public | BindingFlags.Static).Select(f => (BuiltinUser)f.GetValue(null))
-                .Where(u => _project.Records.GetRecord(u.ID) == null).ToList();
-            foreach (var user in missing)
-            {
-                var values = _project.FieldValuesToSave();
-                values.Add(UserAccount.DtsFields.UserName, user.UserName);
-                values.Add(UserAccount.DtsFields.Full_Name, user.UserName);
-                _project.Records.Update(user.ID, values);
-            }
-            MqEventLog.LogInformation("Created " + missing.Count + " built-in users.");
-        }
+        /// <summary>Creates the built-in users that the Users project lacks, as the users setup does.</summary>
+        public void CreateUsers() => new UsersSetup(_project).Setup(new SetupParams());
     }
 }
 
