@@ -183,8 +183,6 @@ namespace RecordImporter
             GSession.Rows(GoogleDirectory.Devices).Select(d => AssetsProject.Records.GetIDs(Asset.DtsFields.SerialNumber, MqCenUtils.IfNull(d["SerialNumber"])).FirstOrDefault())
                 .Where(id => id != 0).Select(id => new Asset(AssetsProject, id));
 
-        internal static int NextID(VNProject project) => MqCenUtils.IfNullL(project.DataStore().Scalar("SELECT MAX(nID) FROM " + project.MainDataTable)) + 1;
-
         /// <summary>Adds the values that make the record an asset of this integration, and writes them.</summary>
         internal void Link(FieldValueCollection values, DtsRecord record)
         {
@@ -345,7 +343,7 @@ namespace RecordImporter
             bool isNew = assetID == 0;
             if (isNew ? parameters.ImportNewItemsAndSync == ImportRule.ImportNewItemsAndSyncEnum.OnlyUpdateExistingItems : parameters.QueryNewEntitiesOnly)
                 return false;
-            var record = new DtsRecord(project, isNew ? NextID(project) : assetID);
+            var record = new DtsRecord(project, isNew ? project.Records.NextID() : assetID);
             var values = record.FieldValuesToSave();
             var only = parameters.OnlyImportTheseFields;
             foreach (var field in Mapping)
@@ -578,7 +576,7 @@ CREATE TABLE IF NOT EXISTS tblGoogleUser (nIntegrationID INTEGER, PrimaryEmail T
                 int id = users.Records.GetIDs(UserAccount.DtsFields.UserName, email).FirstOrDefault();
                 if (id == 0)
                 {
-                    id = RecordImporter.GoogleConnector.NextID(users);
+                    id = users.Records.NextID();
                     created++;
                 }
                 var values = users.FieldValuesToSave();

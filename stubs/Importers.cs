@@ -26,7 +26,7 @@ namespace RecordImporter
         {
             int id = updateExisting && keyValue != "" ? project.Records.GetIDs(key, keyValue).FirstOrDefault() : 0;
             if (id == 0)
-                id = MqCenUtils.IfNullL(project.DataStore().Scalar("SELECT MAX(nID) FROM " + project.MainDataTable)) + 1;
+                id = project.Records.NextID();
             project.Records.Update(id, values);
             return id;
         }

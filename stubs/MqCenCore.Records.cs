@@ -166,6 +166,9 @@ namespace MqCenCore
         /// <summary>The container record with that ID, or null.</summary>
         public VNProject.VNRecord GetContainer(int id) => GetRecord(id);
 
+        /// <summary>The ID a new record takes: the one after the highest.</summary>
+        internal int NextID() => MqCenUtils.IfNullL(Store.Scalar("SELECT MAX(nID) FROM " + Table)) + 1;
+
         internal bool HasColumn(string column) => Store.Columns(Table).Contains(column, StringComparer.OrdinalIgnoreCase);
 
         internal string Read(int id, string column) =>
