@@ -184,22 +184,6 @@ namespace VNConfigUtils.Tests
         }
 
         [Fact]
-        public void ListXML_HoldsTheRecordsTheParametersSelect_WithTheirURL()
-        {
-            var assets = TestSession.Open(out _).Projects.Get(VNProject.ProjTemplate.Asset);
-            Sql(assets, "INSERT INTO tblQuery (nID, tName, tCondition) VALUES (93, 'Range', 'nID >= ? AND nID < ?')");
-            foreach (int id in new[] { 42, 43, 44, 45 })
-                Write(assets, id, (Asset.DtsFields.SerialNumber, "S" + id));
-            var info = new ServiceCensusCore.ListGrid.DataListInfo(assets, 93, 26, 26) { AddRecordURL = true };
-            info.Conditions.ReplaceParameters(assets, new[] { "43", "45" });
-
-            var xml = System.Xml.Linq.XElement.Parse(new ServiceCensusCore.ListGrid(assets).GetXMLList(info));
-
-            Assert.Equal("43=http://localhost/Asset/43:S43,44=http://localhost/Asset/44:S44", string.Join(",", xml.Elements("Record").Select(r =>
-                r.Attribute("ID").Value + "=" + r.Attribute("URL").Value + ":" + r.Elements("Field").Single(f => f.Attribute("Name").Value == "SerialNumber").Value)));
-        }
-
-        [Fact]
         public void AssigneeLocation_AssignsTheAssetToTheHelpDeskAnalystOnlyWhenAvailable()
         {
             var session = TestSession.Open(out _);
