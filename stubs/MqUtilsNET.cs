@@ -1,4 +1,4 @@
-// Stand-in for the product framework's MqUtilsNET utilities: the event log, value helpers, CSV, HTML, files, HTTP.
+// Stand-in for the product framework's MqUtilsNET utilities: the event log, value helpers, CSV, HTML, files.
 using System;
 using System.Collections.Generic;
 using System.Data;
