@@ -21,19 +21,14 @@ namespace RecordImporter
         readonly GoogleConnector _connector;
         internal GoogleActionExecuter(GoogleConnector connector) { _connector = connector; }
 
-        /// <summary>Whether the web may trigger the execution of pending actions.</summary>
-        internal static bool ExecutePendingActionsFromWeb { get; private set; } = true;
-
         /// <summary>The device status an action leaves: Suspend disables, Reset re-enables, UnEnroll deprovisions; null for no action.</summary>
         internal static string StatusAfter(int action) =>
             action == (int)GmailAssetActionTypes.Suspend ? "DISABLED" : action == (int)GmailAssetActionTypes.Reset ? "ACTIVE"
             : action == (int)GmailAssetActionTypes.UnEnroll ? "DEPROVISIONED" : null;
 
-        public static void DisableExecutePendingActionsFromWeb()
-        {
-            ExecutePendingActionsFromWeb = false;
+        /// <summary>There is no web here to trigger the execution: the switch is only logged.</summary>
+        public static void DisableExecutePendingActionsFromWeb() =>
             MqEventLog.LogInformation("Executing pending Google actions from the web is switched off.");
-        }
 
         /// <summary>Logs how many assets wait for a risky action (Reset or UnEnroll), as a warning above RiskyLimit.</summary>
         public static void WarnIfTooManyRisky(VNProject project)
