@@ -89,12 +89,12 @@ namespace VNConfigUtils
                     case "Azure log all groups": AzureTest.LogAllGroups(_session); break;
                     case "Azure user details": AzureTest.GetUserDetails(Ask("E-mail"), _session); break;
 
-                    case "Sync OUs and users": new GoogleConnectionManager(_session).Sync_NoWeb(0, ImportRule.ImportEntityType.AD); break;
+                    case "Sync OUs and users": new GoogleConnectionManager(_session).Sync_NoWeb(0, ImportRule.ImportEntityType.User); break;
                     case "Sync devices": new GoogleConnectionManager(_session).Sync_NoWeb(0, ImportRule.ImportEntityType.Asset); break;
                     case "Import new devices": new GoogleConnectionManager(_session).SyncNewDevices_NoWeb_v1(); break;
                     case "Add missing devices": new GoogleConnectionManager(_session).SyncNewDevices_NoWeb_v2(); break;
                     case "Import custom fields (serials)":
-                        var assets = Ask("Serial numbers, comma-separated").Split(',')
+                        var assets = Ask("Serial numbers, comma-separated").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                             .Select(sn => _session.AssetCollection.FindFirstWithSerialNumber(sn.Trim(), 314, AssetCollection.FieldsSetEnum.NecessaryCustomFields))
                             .Where(a => a != null).ToList();
                         new GoogleConnectionManager(_session).ImportCustomFieldsOnly_CheckIfSyncCustomFields(assets, true, Asset.DtsFields.Allocated_To_Person.ID,
@@ -105,7 +105,7 @@ namespace VNConfigUtils
                             Asset.DtsFields.Location.ID, Asset.DtsFields.AssetTag.ID, Asset.DtsFields.Notes.ID);
                         break;
                     case "Import notes (serials)":
-                        new GoogleConnectionManager(_session).ImportNotesOnly(Ask("Serial numbers, comma-separated").Split(',').Select(sn => sn.Trim()).ToArray());
+                        new GoogleConnectionManager(_session).ImportNotesOnly(Ask("Serial numbers, comma-separated").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(sn => sn.Trim()).ToArray());
                         break;
                     case "Suspend user": new GoogleConnectionManager(_session).Sync_SuspendUser(int.Parse(Ask("User ID"))); break;
                     case "Count devices in OUs": new GoogleConnectionManager(_session).CountDevicesInOUsToImport(); break;
@@ -124,8 +124,6 @@ namespace VNConfigUtils
                     case "Health checks (full)": MessageBox.Show(new GoogleConnectionManager(_session).ExecuteHealthChecks(true)); break;
                     case "Health checks (quick)": MessageBox.Show(new GoogleConnectionManager(_session).ExecuteHealthChecks(false)); break;
 
-                    case "Import assets from Excel": new ExcelHandler(_session, false).ImportAssetsFromExcel(new[] { "", "ImportAssetsFromExcel", Ask("File path") }); break;
-                    case "Import users from Excel": new ExcelHandler(_session, false).ImportUsersFromExcel(new[] { "", "ImportUsersFromExcel", Ask("File path") }); break;
                     case "Validate Excel":
                         string path = Ask("File or folder path");
                         MessageBox.Show(new ExcelHandler(_session, false).ExcelValidator(path, int.Parse(Ask("Configuration ID"))));

@@ -194,7 +194,7 @@ namespace VNConfigUtils
         {
             MqCensusSessionCore session = this.GetSession();
             VNProject project = session.Projects.GetResourcesProject();
-
+            new TestAutoAssign().TestAutoAssign_Immediate(project);
             return true;
         }
         public bool TestWorkTeamMembers()

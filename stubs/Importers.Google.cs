@@ -602,6 +602,5 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
         public string AnnotatedAssetId { get; set; }
         public string AnnotatedLocation { get; set; }
         public string Notes { get; set; }
-        public string LastSync { get; set; }
     }
 }

@@ -247,26 +247,33 @@ namespace RecordImporter
 
         /// <summary>
         /// Writes each row's non-empty cells of known columns to a record: with updateExisting to the record
-        /// that has the row's key (serial number, user name), else to a new one. Debug logs each row.
+        /// that has the row's key (serial number, user name), else to a new one; a row without a key is skipped
+        /// and logged. Debug logs each row.
         /// </summary>
         void Import(ExcelTarget target, string file, bool updateExisting)
         {
             var sheet = new ExcelSheet(file);
             var project = _session.Projects.Get(target.Template);
             var fields = sheet.Header.Select(target.Field).ToList();
-            int key = fields.IndexOf(target.Key);
+            int key = fields.IndexOf(target.Key), imported = 0;
             for (int r = 0; r < sheet.Rows.Count; r++)
             {
                 var cells = sheet.Rows[r];
+                if (key < 0 || cells[key] == "")
+                {
+                    MqEventLog.LogInformation("Excel row " + (r + 2) + " skipped: it has no " + target.Key.Name);
+                    continue;
+                }
                 var values = project.FieldValuesToSave();
                 for (int c = 0; c < fields.Count; c++)
                     if (fields[c] != null && cells[c] != "")
                         values.Add(fields[c], cells[c]);
-                int id = ImportedRecords.Save(project, target.Key, key < 0 ? "" : cells[key], values, updateExisting);
+                int id = ImportedRecords.Save(project, target.Key, cells[key], values, updateExisting);
+                imported++;
                 if (_debug)
                     MqEventLog.LogInformation("Excel row " + (r + 2) + " written to record " + id);
             }
-            MqEventLog.LogInformation("Imported " + sheet.Rows.Count + " rows of " + file + " into " + project.Name);
+            MqEventLog.LogInformation("Imported " + imported + " rows of " + file + " into " + project.Name);
         }
 
         /// <summary>Deletes the asset records flagged To_Be_Deleted.</summary>

@@ -57,14 +57,8 @@ namespace MqCenCore
         public string AssetTag => DtsRecAsset.GetFieldValueS(DtsFields.AssetTag);
         public int IntegrationSource => DtsRecAsset.GetFieldValueL(DtsFields.IntegrationSource);
 
-        /// <summary>Allocates the asset to the user and sets its status to Assigned, in one record update.</summary>
-        public void Assign(UserAccount user, string comment)
-        {
-            var values = DtsRecAsset.FieldValuesToSave();
-            values.Add(DtsFields.Allocated_To_Person, user.ID, comment);
-            values.Add(DtsFields.Status, StatusLifeCycle.Assigned, comment);
-            DtsRecAsset.Update(values);
-        }
+        /// <summary>Allocates the asset to the user; the record update sets its status to Assigned.</summary>
+        public void Assign(UserAccount user, string comment) => DtsRecAsset.UpdateField(DtsFields.Allocated_To_Person, user.ID, comment);
     }
 
     /// <summary>The assets of the session's assets project.</summary>

@@ -24,7 +24,7 @@ namespace MqCenCore
 
     public class ImportRule
     {
-        public enum ImportEntityType { Asset, Assets, User, Users, AD = User }
+        public enum ImportEntityType { Asset, Assets, User, Users }
         public enum ImportNewItemsAndSyncEnum { ImportNewAndSync, OnlyUpdateExistingItems }
         public enum SourceSystemType { MsGraph = 1, JamfSchool = 2, Google = 3 }
 

@@ -43,7 +43,7 @@ namespace MqCenCore
             var rows = _project.DataStore().Table("SELECT tName, nUserField FROM tblDtsFields WHERE nID = @p0", field.ID).Rows;
             string name = rows.Count > 0 ? MqCenUtils.IfNull(rows[0][0]) : field.Name;
             bool userField = rows.Count > 0 ? MqCenUtils.IfNullBoolean(rows[0][1]) : field.UserField;
-            return new Field(field.ID, name, () => userField ? UserChoices() : Choices(field.ID));
+            return new Field(name, () => userField ? UserChoices() : Choices(field.ID));
         }
 
         public bool Exists(DeclaredDtsField field) =>
@@ -176,7 +176,10 @@ namespace MqCenCore
 
         /// <summary>
         /// Writes the values to the record, creating the row when missing, and appends one history row per
-        /// changed field, all with the record's last revision + 1; choice fields go to history by choice name.
+        /// changed field, all with the record's last revision + 1; choice fields are stored by choice ID and go to
+        /// history by choice name. A change sets the record's UpdatedDate to now, unless the values give it.
+        /// In the assets project, a change of Allocated_To_Person also sets Status (In_Storage with no user, else
+        /// Assigned), unless the values give it.
         /// </summary>
         internal bool Write(int id, FieldValueCollection values)
         {
@@ -185,8 +188,11 @@ namespace MqCenCore
             var columns = store.Columns(Table);
             int revision = MqCenUtils.IfNullL(store.Scalar("SELECT MAX(nRevisionNumber) FROM tblRevisionHistory WHERE nRecordID = @p0", id)) + 1;
             var fields = _project.Fields;
-            foreach (var value in values.Values)
+            var list = values.Values.ToList();
+            bool changed = false;
+            for (int i = 0; i < list.Count; i++)
             {
+                var value = list[i];
                 string column = value.Item1.Name;
                 if (!columns.Contains(column, StringComparer.OrdinalIgnoreCase))
                 {
@@ -194,21 +200,32 @@ namespace MqCenCore
                     columns.Add(column);
                 }
                 var field = fields.GetField(value.Item1);
-                string previous = field.ConvertToChoiceNameIfNeeded(Read(id, column));
-                string current = MqCenUtils.IfNull(VNDataStore.DbValue(value.Item2));
-                if (previous == field.ConvertToChoiceNameIfNeeded(current))
+                string previous = Read(id, column);
+                string current = field.ConvertToChoiceIDIfNeeded(MqCenUtils.IfNull(VNDataStore.DbValue(value.Item2)));
+                if (field.ConvertToChoiceIDIfNeeded(previous) == current)
                     continue;
+                changed = true;
                 store.NonQuery("UPDATE " + Table + " SET [" + column + "] = @p0 WHERE nID = @p1", current, id);
                 new DtsRecHistoryChange(_project)
                 {
                     DtsRecordID = id, Revision = revision, FieldID = value.Item1.ID,
-                    PreviousValue = previous, NewValue = field.ConvertToChoiceNameIfNeeded(current),
+                    PreviousValue = field.ConvertToChoiceNameIfNeeded(previous), NewValue = field.ConvertToChoiceNameIfNeeded(current),
                     UserName = _project.Session.GetUserName(), TimeStamp = DateTime.Now, Comment = value.Item3,
                     SourceIP = _project.Session.SessionContext.ClientIPAddress
                 }.Add();
+                if (_project.ID == (int)VNProject.ProjTemplate.Asset && column == Asset.DtsFields.Allocated_To_Person.Name && !Gives(list, Asset.DtsFields.Status))
+                    list.Add(Tuple.Create(Asset.DtsFields.Status, (object)(current == UserMacros.None.ID.ToString() ? Asset.StatusLifeCycle.In_Storage : Asset.StatusLifeCycle.Assigned), value.Item3));
+            }
+            if (changed && !Gives(list, Asset.DtsFields.UpdatedDate))
+            {
+                if (!HasColumn(Asset.DtsFields.UpdatedDate.Name))
+                    store.NonQuery("ALTER TABLE " + Table + " ADD COLUMN [" + Asset.DtsFields.UpdatedDate.Name + "] TEXT");
+                store.NonQuery("UPDATE " + Table + " SET [" + Asset.DtsFields.UpdatedDate.Name + "] = @p0 WHERE nID = @p1", DateTime.Now, id);
             }
             return true;
         }
+
+        static bool Gives(List<Tuple<DeclaredDtsField, object, string>> values, DeclaredDtsField field) => values.Any(v => v.Item1.ID == field.ID);
     }
 
     public class DtsRecord : VNProject.VNRecord
@@ -243,7 +260,11 @@ namespace MqCenCore
 
         internal MultiChoiceValue(string value) { _names = value.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList(); }
 
-        public void Add(string value) => _names.Add(value);
+        public void Add(string value)
+        {
+            if (!_names.Contains(value))
+                _names.Add(value);
+        }
         public string GetValue() => string.Join("\n", _names);
         public IEnumerable<int> ValueIDs(Field field) => _names.Select(field.ChoiceID).Where(id => id != 0);
     }
@@ -291,7 +312,7 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// Sets the field of the change's record back to the change's previous value (a choice by its ID), unless a later
+        /// Sets the field of the change's record back to the change's previous value, unless a later
         /// change to the field was made by someone other than user; msg says what is done, or in simulation what would be,
         /// and nothing is written then. True when it wrote.
         /// </summary>
@@ -309,9 +330,8 @@ namespace MqCenCore
             msg += record + (runSimulation ? " would be" : " is") + " set back to '" + change.PreviousValue + "'\n";
             if (runSimulation)
                 return false;
-            int choice = project.Fields.GetField(field).ChoiceID(change.PreviousValue);
             var values = new FieldValueCollection(project);
-            values.Add(field, choice != 0 ? (object)choice : change.PreviousValue);
+            values.Add(field, change.PreviousValue);
             return project.Records.Write(change.DtsRecordID, values);
         }
 

@@ -130,7 +130,7 @@ namespace MqCenCore
                 if (!records.HasColumn(field.Name))
                     _project.DataStore().NonQuery("ALTER TABLE " + _project.MainDataTable + " ADD COLUMN [" + field.Name + "] TEXT");
             }
-            foreach (var user in Members<BuiltinUser>(typeof(UserAccount.BuiltinUsers)))
+            foreach (var user in Members<BuiltinUser>(typeof(UserAccount.BuiltinUsers)).Where(u => records.GetRecord(u.ID) == null))
             {
                 var values = _project.FieldValuesToSave();
                 values.Add(UserAccount.DtsFields.UserName, user.UserName);

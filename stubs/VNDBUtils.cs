@@ -29,7 +29,8 @@ CREATE TABLE IF NOT EXISTS tblPossibleValue (nID INTEGER PRIMARY KEY, nRuleID IN
 CREATE TABLE IF NOT EXISTS tblUIElement_Rule (nID INTEGER PRIMARY KEY, nRuleID INTEGER, tElement TEXT);
 CREATE TABLE IF NOT EXISTS tblQuery (nID INTEGER PRIMARY KEY, tName TEXT, tCondition TEXT);";
 
-        internal const string DateFormat = "yyyy-MM-dd HH:mm:ss";
+        /// <summary>Dates are stored as text that sorts as they do, with the fraction of a second where there is one.</summary>
+        internal const string DateFormat = "yyyy-MM-dd HH:mm:ss.FFFFFFF";
         static readonly HashSet<string> Created = new HashSet<string>();
         readonly string _file;
 
@@ -210,14 +211,12 @@ CREATE TABLE IF NOT EXISTS tblQuery (nID INTEGER PRIMARY KEY, tName TEXT, tCondi
 
         readonly Func<List<KeyValuePair<int, string>>> _choices;
 
-        internal Field(int id, string name, Func<List<KeyValuePair<int, string>>> choices)
+        internal Field(string name, Func<List<KeyValuePair<int, string>>> choices)
         {
-            ID = id;
             Name = name;
             _choices = choices;
         }
 
-        internal int ID { get; }
         public string Name { get; }
         public ChoiceValueCollection ChoiceValues => new ChoiceValueCollection(_choices());
 
@@ -232,6 +231,16 @@ CREATE TABLE IF NOT EXISTS tblQuery (nID INTEGER PRIMARY KEY, tName TEXT, tCondi
         }
 
         internal int ChoiceID(string name) => _choices().FirstOrDefault(c => c.Value == name).Key;
+
+        /// <summary>A choice's name becomes its ID, and an empty value the ID of choice 0 (a user field's None) where there is one; any other value stays as it is.</summary>
+        internal string ConvertToChoiceIDIfNeeded(string value)
+        {
+            int id;
+            if (int.TryParse(value, out id))
+                return value;
+            var choice = _choices().FirstOrDefault(c => value == "" ? c.Key == 0 : c.Value == value);
+            return choice.Value == null ? value : choice.Key.ToString();
+        }
     }
 
     public class ChoiceValueCollection

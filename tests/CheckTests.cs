@@ -71,17 +71,18 @@ namespace VNConfigUtils.Tests
         }
 
         [Fact]
-        public void CIOWithHistory_RecordsTheUserByName_ButFailsWhenNothingChangesStatus()
+        public void CIOWithHistory_AssignsThenUnassigns_EachChangingStatusInTheSameRevision()
         {
             var session = TestSession.Open(out _);
             Users(session, "Category", (UserAccount.BuiltinUsers.Chris_Hubbard, ""));
             var assets = session.Projects.GetResourcesProject();
             Write(assets, 3, (Asset.DtsFields.SerialNumber, "S4NL125"));
 
-            Assert.False(new TestTaskExecuter().TestCIOWithHistory());
+            Assert.True(new TestTaskExecuter().TestCIOWithHistory());
 
-            Assert.Equal("6", Values(assets, "SELECT Allocated_To_Person FROM tblDts WHERE nID = 3"));
-            Assert.Equal("<None>:Name 6", Values(assets, "SELECT tPreviousValue || ':' || tCurrentValue FROM tblRevisionHistory WHERE nModifiedDtsFieldID = 102"));
+            Assert.Equal("0:1", Values(assets, "SELECT Allocated_To_Person || ':' || Status FROM tblDts WHERE nID = 3"));
+            Assert.Equal("2:102:<None>:Name 6,2:101::2,3:102:Name 6:<None>,3:101:2:1", Values(assets, "SELECT nRevisionNumber || ':' || nModifiedDtsFieldID || ':' || " +
+                "tPreviousValue || ':' || tCurrentValue FROM tblRevisionHistory WHERE nModifiedDtsFieldID IN (101, 102) ORDER BY nID"));
         }
 
         [Fact]
@@ -119,11 +120,10 @@ namespace VNConfigUtils.Tests
             Sql(session.Projects.GetUsersProject(), "UPDATE tblUser SET UserName = CASE nID WHEN 7 THEN 'teacher.one' ELSE 'user.three' END");
             var assets = session.Projects.Get(VNProject.ProjTemplate.Asset);
 
-            new TestAutoAssign().TestAutoAssign_Immediate(assets);
+            Assert.True(new TestTaskExecuter().TestAutoAssign_Immediate());
 
             // user.two has no account, so teacher.one, the next address, gets 10100 and 10342 too.
             Assert.Equal("10002:7:2,10082:7:2,10100:7:2,10342:7:2", Values(assets, "SELECT nID || ':' || Allocated_To_Person || ':' || Status FROM tblDts ORDER BY nID"));
-            Assert.True(new TestTaskExecuter().TestAutoAssign_Immediate());
         }
 
         [Fact]
@@ -194,7 +194,7 @@ namespace VNConfigUtils.Tests
             new TestOUsAndLocations().TestSetAssetAssigneeLocationButOUFromMapping(session);
             Assert.Equal("4:2", Values(assets, "SELECT Allocated_To_Person || ':' || Status FROM tblDts"));
 
-            Write(assets, 360, (Asset.DtsFields.Allocated_To_Person, 0));
+            Write(assets, 360, (Asset.DtsFields.Allocated_To_Person, 0), (Asset.DtsFields.Status, 2));
             new TestOUsAndLocations().TestSetAssetAssigneeLocationButOUFromMapping(session);
             Assert.Equal("0:2", Values(assets, "SELECT Allocated_To_Person || ':' || Status FROM tblDts"));
         }

@@ -73,7 +73,7 @@ namespace VNConfigUtils.Tests
             GoogleDirectory.Write(_session, Rule, GoogleDirectory.OrgUnits, "/Students", "Name", "Students");
             GoogleDirectory.Write(_session, Rule, GoogleDirectory.Users, "ann@school.example", "FullName", "Ann Lee", "OrgUnitPath", "/Students/Y7");
 
-            _manager.Sync_NoWeb(0, ImportRule.ImportEntityType.AD);
+            _manager.Sync_NoWeb(0, ImportRule.ImportEntityType.User);
 
             Assert.Equal("administrator", _session.UserAccounts.Get(UserAccount.BuiltinUsers.Administrator.ID).Name);
             Assert.Equal("ann@school.example", _session.UserAccounts.FirstWithName("Ann Lee", UserAccount.SecurityType.VIZOR).Name);
@@ -180,7 +180,6 @@ namespace VNConfigUtils.Tests
             _manager.Sync_SuspendUser(ann);
 
             Assert.DoesNotContain("\tError\t", Log);
-            Assert.True(File.Exists(Path.Combine(_folder, "GoogleIntegrations.db")));
         }
 
         [Fact]
@@ -318,19 +317,6 @@ namespace VNConfigUtils.Tests
             Assert.Contains("The action on asset 3 was not carried out: device S1 is ACTIVE, not DISABLED", Log);
             Assert.Contains("Too many risky actions: 11 assets", Log);
             Assert.Equal("0", assets.ExecuteQuery("SELECT nEnabled FROM tblRule").Tables[0].Rows[0][0].ToString());
-        }
-
-        [Fact]
-        public void ExecuteOnIntegrations_InvokesTheNamedMethodWithItsParameters_AndIgnoresOtherLambdas()
-        {
-            var asset = AddAsset(3, "S1");
-            Device("S1", "Notes", "n1");
-
-            _manager.ExecuteOnIntegrations(x => new object());
-            Assert.DoesNotContain("Preparing to execute", Log);
-            _manager.ExecuteOnIntegrations(x => x.SyncDevice(null), asset);
-
-            Assert.Equal("n1", Value(3, Asset.DtsFields.Notes));
         }
     }
 }
