@@ -171,6 +171,13 @@ namespace MqCenCore
 
         internal bool HasColumn(string column) => Store.Columns(Table).Contains(column, StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Gives the main table the column, as TEXT, when it has none yet.</summary>
+        internal void AddColumn(string column)
+        {
+            if (!HasColumn(column))
+                Store.NonQuery("ALTER TABLE " + Table + " ADD COLUMN [" + column + "] TEXT");
+        }
+
         internal string Read(int id, string column) =>
             HasColumn(column) ? MqCenUtils.IfNull(Store.Scalar("SELECT [" + column + "] FROM " + Table + " WHERE nID = @p0", id)) : "";
 
@@ -185,7 +192,6 @@ namespace MqCenCore
         {
             var store = Store;
             store.NonQuery("INSERT OR IGNORE INTO " + Table + " (nID) VALUES (@p0)", id);
-            var columns = store.Columns(Table);
             int revision = MqCenUtils.IfNullL(store.Scalar("SELECT MAX(nRevisionNumber) FROM tblRevisionHistory WHERE nRecordID = @p0", id)) + 1;
             var fields = _project.Fields;
             var list = values.Values.ToList();
@@ -194,11 +200,7 @@ namespace MqCenCore
             {
                 var value = list[i];
                 string column = value.Item1.Name;
-                if (!columns.Contains(column, StringComparer.OrdinalIgnoreCase))
-                {
-                    store.NonQuery("ALTER TABLE " + Table + " ADD COLUMN [" + column + "] TEXT");
-                    columns.Add(column);
-                }
+                AddColumn(column);
                 var field = fields.GetField(value.Item1);
                 string previous = Read(id, column);
                 string current = field.ConvertToChoiceIDIfNeeded(MqCenUtils.IfNull(VNDataStore.DbValue(value.Item2)));
@@ -218,8 +220,7 @@ namespace MqCenCore
             }
             if (changed && !Gives(list, Asset.DtsFields.UpdatedDate))
             {
-                if (!HasColumn(Asset.DtsFields.UpdatedDate.Name))
-                    store.NonQuery("ALTER TABLE " + Table + " ADD COLUMN [" + Asset.DtsFields.UpdatedDate.Name + "] TEXT");
+                AddColumn(Asset.DtsFields.UpdatedDate.Name);
                 store.NonQuery("UPDATE " + Table + " SET [" + Asset.DtsFields.UpdatedDate.Name + "] = @p0 WHERE nID = @p1", DateTime.Now, id);
             }
             return true;

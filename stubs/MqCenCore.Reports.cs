@@ -127,8 +127,7 @@ namespace MqCenCore
             foreach (var field in Members<DeclaredDtsField>(typeof(UserAccount.DtsFields)))
             {
                 fields.Add(field);
-                if (!records.HasColumn(field.Name))
-                    _project.DataStore().NonQuery("ALTER TABLE " + _project.MainDataTable + " ADD COLUMN [" + field.Name + "] TEXT");
+                records.AddColumn(field.Name);
             }
             foreach (var user in Members<BuiltinUser>(typeof(UserAccount.BuiltinUsers)).Where(u => records.GetRecord(u.ID) == null))
             {
