@@ -94,7 +94,7 @@ namespace VNConfigUtils
                     case "Import new devices": new GoogleConnectionManager(_session).SyncNewDevices_NoWeb_v1(); break;
                     case "Add missing devices": new GoogleConnectionManager(_session).SyncNewDevices_NoWeb_v2(); break;
                     case "Import custom fields (serials)":
-                        var assets = Ask("Serial numbers, comma-separated").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                        var assets = Ask("Serial numbers, comma-separated").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries)
                             .Select(sn => _session.AssetCollection.FindFirstWithSerialNumber(sn.Trim(), 314, AssetCollection.FieldsSetEnum.NecessaryCustomFields))
                             .Where(a => a != null).ToList();
                         new GoogleConnectionManager(_session).ImportCustomFieldsOnly_CheckIfSyncCustomFields(assets, true, Asset.DtsFields.Allocated_To_Person.ID,
@@ -105,7 +105,7 @@ namespace VNConfigUtils
                             Asset.DtsFields.Location.ID, Asset.DtsFields.AssetTag.ID, Asset.DtsFields.Notes.ID);
                         break;
                     case "Import notes (serials)":
-                        new GoogleConnectionManager(_session).ImportNotesOnly(Ask("Serial numbers, comma-separated").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(sn => sn.Trim()).ToArray());
+                        new GoogleConnectionManager(_session).ImportNotesOnly(Ask("Serial numbers, comma-separated").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(sn => sn.Trim()).ToArray());
                         break;
                     case "Suspend user": new GoogleConnectionManager(_session).Sync_SuspendUser(int.Parse(Ask("User ID"))); break;
                     case "Count devices in OUs": new GoogleConnectionManager(_session).CountDevicesInOUsToImport(); break;
