@@ -98,7 +98,7 @@ namespace VNConfigUtils
                                             if(isAssignedAfter)
                                             {
                                                 FieldValueCollection newValues = assetRec.FieldValuesToSave();
-                                                newValues.Add(Asset.DtsFields.Deliver_To, userAccount.ID);
+                                                newValues.Add(Asset.DtsFields.Allocated_To_Person, userAccount.ID);
                                                 WriteToLog += $"\nReverting back to the previous assignee.\n\n==>Reassigning {id} to :{revChange.PreviousValue} - {userAccount.ID}";
                                                 // The whole decision trail is saved in the asset's
                                                 // ActivityLog, so the record itself shows why it was
@@ -204,6 +204,7 @@ namespace VNConfigUtils
                                 FieldValueCollection newValues = assetRec.FieldValuesToSave();
                                 newValues.Add(Asset.DtsFields.Allocated_To_Person, userAccount.ID);
                                 newValues.Add(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.Assigned);
+                                assetRec.Update(newValues, false);
                                 WriteToLog += $"\nReverting back to the previous assignee.\n\n==>Reassigning||{id}||{userAccount.ID}";
                                 WriteToLog = $"Reassigning||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{userAccount.Name}";
                             }

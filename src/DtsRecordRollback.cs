@@ -246,6 +246,7 @@ namespace VNConfigUtils
                                     fv.Add(Asset.DtsFields.Allocated_To_Person, assetAssignee.ID);
                                     // Status is set back to Assigned together with the assignee.
                                     fv.Add(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.Assigned);
+                                    asset.Update(fv);
                                     tmpMessage += "\nReverting back to the previous assignee.\n\n" +
                                         "==>Reassigning||" + assetID + "||" + assetAssignee.ID;
                                     tmpMessage = "Reassigning||" + asset.GetFieldValueS(Asset.DtsFields.SerialNumber) + "|" + assetAssignee.Name;

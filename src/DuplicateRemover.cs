@@ -31,11 +31,11 @@ namespace VNConfigUtils
                 DtsFieldsMgr fieldsMgr = new DtsFieldsMgr(_proj.Session, _proj);
                 // A copy has the ID of its original plus 10000 and must share name, table and
                 // destination tab with it. For example, copy 10042 pairs with original 42. This
-                // pass runs before the tab pass, so nDestinationTabID is compared as stored,
-                // before any tab references are rewritten.
+                // pass runs before the tab pass, so a copy may still sit on the copy of its
+                // original's tab (ID plus 10000), which counts as the same tab.
                 string sql = "SELECT nID FROM tblDtsFields AS A WHERE nID >= 10000 AND nID IN " +
                                 "(SELECT nID + 10000 FROM tblDtsFields AS B WHERE A.tName=B.tName AND A.tTableName=B.tTableName " +
-                                    "AND A.nDestinationTabID=B.nDestinationTabID AND B.nID < 10000)";
+                                    "AND (A.nDestinationTabID=B.nDestinationTabID OR A.nDestinationTabID=B.nDestinationTabID + 10000) AND B.nID < 10000)";
                 DataSet ds = _proj.DataStore(DataStoreType.Configuration).ExecuteQuery(sql);
                 if (ds.Tables[0] != null)
                 {

@@ -29,7 +29,7 @@ namespace VNConfigUtils
             prompt.Controls.Add(textLabel);
             prompt.AcceptButton = confirmation;
 
-            return prompt.ShowDialog() == DialogResult.OK ? textBox.Text : "";
+            using (prompt) return prompt.ShowDialog() == DialogResult.OK ? textBox.Text : "";
         }
     }
 }

@@ -66,9 +66,9 @@ namespace VNConfigUtils
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                generatedFilePath = "";
             }
-            // The path is returned even when filling or writing failed after it was computed. It
-            // is empty only if the failure came earlier.
+            // The path is empty when the report failed.
             return generatedFilePath;
         }
 

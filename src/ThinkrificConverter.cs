@@ -78,7 +78,7 @@ namespace VNConfigUtils
                     }
                 }
                 // Runs even when the table is null, then writing an empty file.
-                StreamWriter w = new StreamWriter(file.Replace(".csv", ".txt"), false, Encoding.UTF8);
+                StreamWriter w = new StreamWriter(Path.ChangeExtension(file, ".txt"), false, Encoding.UTF8);
                 w.Write(ret);
                 w.Flush();
                 w.Close();

@@ -16,7 +16,7 @@ namespace VNConfigUtils.Tests
             var store = project.DataStore(VNDataStore.DataStoreType.Configuration);
             store.ExecuteScalar("INSERT INTO tblTabs (nID, tSubFormName) VALUES (5, 'Main'), (10005, 'Main'), (6, 'Other')");
             store.ExecuteScalar("INSERT INTO tblDtsFields (nID, tName, tTableName, nDestinationTabID) VALUES " +
-                "(42, 'Color', 'tblDts', 5), (10042, 'Color', 'tblDts', 5), (43, 'Size', 'tblDts', 6), (10043, 'Size', 'tblDts', 10005)");
+                "(42, 'Color', 'tblDts', 5), (10042, 'Color', 'tblDts', 5), (43, 'Size', 'tblDts', 6), (10043, 'Size', 'tblDts', 10005), (44, 'Weight', 'tblDts', 5), (10044, 'Weight', 'tblDts', 10005)");
             store.ExecuteScalar("INSERT INTO tblRule (nID, tName) VALUES (7, 'Assign'), (10007, 'Assign'), (10008, 'Only copy')");
             store.ExecuteScalar("INSERT INTO tblRuleCondition (nRuleID, nFieldID) VALUES (7, 42), (10007, 10042), (10008, 10042)");
             store.ExecuteScalar("INSERT INTO tblPossibleValue (nRuleID, nFieldID, tName) VALUES (10007, 42, 'x')");
@@ -25,8 +25,9 @@ namespace VNConfigUtils.Tests
             new DuplicateRemover(project).RemoveDuplicates();
 
             string Ids(string sql) => string.Join(",", store.ExecuteQuery(sql).Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()));
-            // 10043 sits on tab 10005, not on its original's tab 6, so it is no copy; its tab moves to 5.
-            Assert.Equal("42:5,43:6,10043:5", Ids("SELECT nID || ':' || nDestinationTabID FROM tblDtsFields ORDER BY nID"));
+            // 10044 sits on 10005, the copy of its original's tab 5, so it is a copy; 10043 sits on 10005, not on a copy
+            // of its original's tab 6, so it is no copy, and its tab moves to 5.
+            Assert.Equal("42:5,43:6,44:5,10043:5", Ids("SELECT nID || ':' || nDestinationTabID FROM tblDtsFields ORDER BY nID"));
             Assert.Equal("5,6", Ids("SELECT nID FROM tblTabs ORDER BY nID"));
             Assert.Equal("7,10008", Ids("SELECT nID FROM tblRule ORDER BY nID"));
             Assert.Equal("7:42,10008:42", Ids("SELECT nRuleID || ':' || nFieldID FROM tblRuleCondition ORDER BY nRuleID"));
@@ -45,6 +46,13 @@ namespace VNConfigUtils.Tests
 
             Assert.Equal("Quiz 1\r\n------\r\nQuestion #1 - Capital, of France?\r\nQuestion #1.Response -  - Paris\r\n\r\n\r\n",
                 File.ReadAllText(Path.Combine(folder, "quiz.txt")));
+
+            // An upper-case extension: the text still goes beside the file, which stays as it was.
+            string upper = Path.Combine(folder, "quiz2.CSV");
+            File.Copy(csv, upper);
+            new ThinkrificConverter().Convert(upper);
+            Assert.Equal(File.ReadAllText(csv), File.ReadAllText(upper));
+            Assert.Equal(File.ReadAllText(Path.Combine(folder, "quiz.txt")), File.ReadAllText(Path.Combine(folder, "quiz2.txt")));
         }
 
         [Fact]
