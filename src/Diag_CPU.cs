@@ -11,7 +11,7 @@ namespace VNConfigUtils
         {
             System.Text.StringBuilder stringBldr = new System.Text.StringBuilder();
 
-            PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+            using PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
             using (var objSearcher = new ManagementObjectSearcher("select * from Win32_Processor"))
             {
                 foreach (ManagementObject queryObj in objSearcher.Get())

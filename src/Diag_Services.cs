@@ -44,9 +44,9 @@ namespace VNConfigUtils
                         if (!string.IsNullOrEmpty(instanceName))
                         {
                             // Create the PerformanceCounters
-                            PerformanceCounter CPUCounter = new PerformanceCounter("Process", "% Processor Time", instanceName, true);
+                            using PerformanceCounter CPUCounter = new PerformanceCounter("Process", "% Processor Time", instanceName, true);
 
-                            PerformanceCounter MemCounter = new PerformanceCounter("Process", "Working Set - Private", instanceName, true);
+                            using PerformanceCounter MemCounter = new PerformanceCounter("Process", "Working Set - Private", instanceName, true);
 
                             // First readings return 0. The sleep gives the second reading an
                             // interval, so each matched process adds about a second.

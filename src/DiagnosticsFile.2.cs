@@ -94,7 +94,7 @@ namespace VNConfigUtils
 
             // The first NextValue on a rate counter returns 0, so one sample is taken, then after
             // one second a second gives real usage.
-            PerformanceCounter _CPUPerf = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+            using PerformanceCounter _CPUPerf = new PerformanceCounter("Processor", "% Processor Time", "_Total");
 
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_Processor"))
             {
@@ -202,8 +202,8 @@ namespace VNConfigUtils
                         string instance = GetProcessInstanceName(process.Id);
                         if (!String.IsNullOrEmpty(instance))
                         {
-                            PerformanceCounter perfCPUCount = new PerformanceCounter("Process", "% Processor Time", instance, true);
-                            PerformanceCounter memoryCounter = new PerformanceCounter("Process", "Working Set - Private", instance, true);
+                            using PerformanceCounter perfCPUCount = new PerformanceCounter("Process", "% Processor Time", instance, true);
+                            using PerformanceCounter memoryCounter = new PerformanceCounter("Process", "Working Set - Private", instance, true);
                             perfCPUCount.NextValue();
                             memoryCounter.NextValue();
                             // Each matching process costs at least one second because of this

@@ -20,7 +20,7 @@ namespace VNConfigUtils
         /// </summary>
         public void TestLogon(string serverHost, MqCensusSessionCore session)
         {
-            WebBrowser browser = new WebBrowser();
+            using WebBrowser browser = new WebBrowser();
             browser.ScriptErrorsSuppressed = true;
             TestLogon(serverHost, session, browser);
         }
@@ -110,6 +110,11 @@ namespace VNConfigUtils
                 browser.Navigate(url, "", postDataBytes, headers);
                 for (int i = 0; i < 30; i++)
                 {
+                    // Pumps messages so the browser can make progress on this thread. Without it,
+                    // ReadyState would not advance while this loop sleeps, and it would still hold
+                    // the previous page's state when read.
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(1000);
                     // Interactive is accepted too, so the text may be a partially loaded document.
                     if (browser.ReadyState == WebBrowserReadyState.Complete || browser.ReadyState == WebBrowserReadyState.Interactive)
                     {
@@ -117,10 +122,6 @@ namespace VNConfigUtils
                         gotResponse = true;
                         break;
                     }
-                    // Pumps messages so the browser can make progress on this thread. Without it,
-                    // ReadyState would not advance while this loop sleeps.
-                    Application.DoEvents();
-                    System.Threading.Thread.Sleep(1000);
                 }
                 if (!gotResponse)
                 {
@@ -144,7 +145,7 @@ namespace VNConfigUtils
             {
                 string[] serverHosts = GetCustomerURLsFromLocalServer(session);
                 MqEventLog.LogInformation(string.Format("Processing {0} customer URLs (active and hosted)", serverHosts.Length));
-                WebBrowser browser = new WebBrowser();
+                using WebBrowser browser = new WebBrowser();
                 browser.ScriptErrorsSuppressed = true;
                 int i = 0;
                 foreach (string serverHost in serverHosts)
