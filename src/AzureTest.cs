@@ -66,7 +66,7 @@ namespace VNConfigUtils
                             var ittemsToRun = new List<int> { 1 };
 
                             importer.RunSelected(ittemsToRun);
-                            rule.Logger.LogInformation("Ran:" + ittemsToRun, EventLogLevel.Information);
+                            rule.Logger.LogInformation("Ran:" + string.Join(",", ittemsToRun), EventLogLevel.Information);
                         }
                     }
                 }
@@ -101,7 +101,7 @@ namespace VNConfigUtils
                             var ittemsToRun = new List<int> { 8 };
 
                             importer.RunSelected(ittemsToRun);
-                            rule.Logger.LogInformation("Ran:" + ittemsToRun, EventLogLevel.Information);
+                            rule.Logger.LogInformation("Ran:" + string.Join(",", ittemsToRun), EventLogLevel.Information);
                         }
                     }
                 }
@@ -180,7 +180,7 @@ namespace VNConfigUtils
                     // Connector and asset importer are replaced on the shared importer before each
                     // run, so a run uses only the current rule's settings.
                     importer.RunSelected(idsToRun);
-                    rule.Logger.LogInformation("Ran:" + idsToRun, EventLogLevel.Information);
+                    rule.Logger.LogInformation("Ran:" + string.Join(",", idsToRun), EventLogLevel.Information);
                 }
             }
         }

@@ -229,6 +229,9 @@ namespace VNConfigUtils
                     GSuiteClient client = new GSuiteClient(session);
                     ImportRule irule = ImportRuleCollection.Get(integrationID, session);
 
+                    if (irule == null)
+                        continue;
+
                     Task<bool> setupDone = client.SessionDispatcher.OpenSessionNonInteractive(irule, client, uriToAuthenticate);
 
                     if (setupDone.Wait(180 * 60 * 1000) && setupDone.Result)

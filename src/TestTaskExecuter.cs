@@ -81,7 +81,7 @@ namespace VNConfigUtils
                 // latest change to keep the sequence unbroken.
                 DtsRecHistoryChange change = new DtsRecHistoryChange(project);
                 change.DtsRecordID = a.DtsRecAsset.ID;
-                change.Revision = lastUpdate.Revision + 1;
+                change.Revision = a.DtsRecAsset.History.GetMostRecentChange("").Revision + 1;
                 change.FieldID = Asset.DtsFields.RecentUsers.ID;
                 change.SourceIP = project.Session.SessionContext.ClientIPAddress;
                 change.SourceName = project.Session.SessionContext.SessionID.ToString();

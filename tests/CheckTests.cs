@@ -67,6 +67,9 @@ namespace VNConfigUtils.Tests
                 // fresh history: it seeds nothing, and the value written just now has not stood two days.
                 Assert.Equal(oldHistory, new TestTaskExecuter().TestAutoAssignFromRecentUser());
                 Assert.Equal(oldHistory ? "8:2" : ":1", Values(assets, "SELECT IFNULL(Allocated_To_Person, '') || ':' || IFNULL(Status, '') FROM tblDts"));
+                // The seeded entry takes the revision after the Status update's, and the RecentUsers write the next.
+                if (oldHistory)
+                    Assert.Equal("1,3,4", Values(assets, $"SELECT nRevisionNumber FROM tblRevisionHistory WHERE nModifiedDtsFieldID = {Asset.DtsFields.RecentUsers.ID} ORDER BY nID"));
             }
         }
 
