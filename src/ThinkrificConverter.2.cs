@@ -39,7 +39,7 @@ namespace VNConfigUtils
                                     // question header.
                                     if (col.ColumnName.IndexOf("Question #") >= 0)
                                     {
-                                        if (string.IsNullOrEmpty(val) == true) //skip empty rows
+                                        if (string.IsNullOrEmpty(val) == true && col.ColumnName.IndexOf(".Response") < 0) //skip empty rows
                                         {
                                             skip = true;
                                         }

@@ -16,9 +16,9 @@ namespace VNConfigUtils
             try
             {
                 string ret = "";
-                // Set when a "Question #" column is empty. The next kept column is then skipped
-                // and the flag cleared, so an empty question hides its response too. The flag is
-                // not reset at row end.
+                // Set when a "Question #" column other than a response is empty. The next kept
+                // column is then skipped and the flag cleared, so an empty question hides its
+                // response too. The flag is not reset at row end.
                 bool question = false;
                 DataTable dt = CSV.CSVFileToDataSet_DoNotUse(file, true);
                 if (dt != null)
@@ -34,7 +34,7 @@ namespace VNConfigUtils
                                     string val = MqCenUtils.IfNull(row[col.ColumnName]);
                                     if (col.ColumnName.IndexOf("Question #") >= 0)
                                     {
-                                        if (string.IsNullOrEmpty(val))
+                                        if (string.IsNullOrEmpty(val) && col.ColumnName.IndexOf(".Response") < 0)
                                         {
                                             question = true;
                                         }

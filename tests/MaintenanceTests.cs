@@ -40,11 +40,13 @@ namespace VNConfigUtils.Tests
             TestSession.Open(out string folder);
             string csv = Path.Combine(folder, "quiz.csv");
             File.WriteAllText(csv, "Survey/Quiz Name,Student Name,Question #1,Question #1.Response,Question #1.Correct?,Question #2,Question #2.Response\r\n" +
-                "Quiz 1,Ann,\"Capital, of France?\",Paris,Yes,,hidden\r\n");
+                "Quiz 1,Ann,\"Capital, of France?\",Paris,Yes,,hidden\r\nQuiz 2,Bob,Q1,,No,Q2,A2\r\n");
 
             new ThinkrificConverter().Convert(csv);
 
-            Assert.Equal("Quiz 1\r\n------\r\nQuestion #1 - Capital, of France?\r\nQuestion #1.Response -  - Paris\r\n\r\n\r\n",
+            // An unanswered question hides no other column.
+            Assert.Equal("Quiz 1\r\n------\r\nQuestion #1 - Capital, of France?\r\nQuestion #1.Response -  - Paris\r\n\r\n\r\n" +
+                "Quiz 2\r\n------\r\nQuestion #1 - Q1\r\nQuestion #1.Response -  - \r\n\r\nQuestion #2 - Q2\r\nQuestion #2.Response -  - A2\r\n\r\n\r\n",
                 File.ReadAllText(Path.Combine(folder, "quiz.txt")));
 
             // An upper-case extension: the text still goes beside the file, which stays as it was.
