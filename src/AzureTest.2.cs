@@ -80,10 +80,10 @@ namespace VNConfigUtils
                         // which appends.
                         rule.Logger.Clear();
 
-                        Importer.Connector = new AzureConnector(rule) { };
+                        Importer.Connector = new AzureConnector(rule);
                         if (Importer.Connector.ShouldContinue)
                         {
-                            Importer.AssetImporter = new AzureAssetImporter(rule) { };
+                            Importer.AssetImporter = new AzureAssetImporter(rule);
                             List<int> ids = new List<int>();
                             ids.Add((int)ImportRule.RunState.ImportUsers);
                             Importer.RunSelected(ids);
@@ -140,12 +140,12 @@ namespace VNConfigUtils
         /// Unlike ImportDevices and ImportUsers, exceptions are not caught here, and a null rules
         /// list fails on Count.
         /// </summary>
-        public static void SyncVerbose(MqCensusSessionCore _session)
+        public static void SyncVerbose(MqCensusSessionCore session)
         {
-            AzureImporter Importer = new AzureImporter(_session);
+            AzureImporter Importer = new AzureImporter(session);
 
           
-            List<ImportRule> rules = ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.Assets,ImportRule.SourceSystemType.Azure_365, _session);
+            List<ImportRule> rules = ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.Assets,ImportRule.SourceSystemType.Azure_365, session);
 
             MqEventLog.LogInformation("MSGraphImporter.SyncAll." + rules.Count);
             if (rules.Count > 0)
@@ -155,7 +155,7 @@ namespace VNConfigUtils
 
                 // Fetched once outside the loop because it maps each rule's stored choices to step
                 // IDs.
-                VNDBUtils.Field entitiesToSyncField = _session.Projects.Get(VNProject.ProjTemplate.ImportRuleProject).Fields.GetField(MqCenCore.ConfigurationItem.DtsFields.EntitiesToSynchronize);
+                VNDBUtils.Field entitiesToSyncField = session.Projects.Get(VNProject.ProjTemplate.ImportRuleProject).Fields.GetField(MqCenCore.ConfigurationItem.DtsFields.EntitiesToSynchronize);
 
                 foreach (ImportRule rule in rules)
                 {
@@ -166,9 +166,8 @@ namespace VNConfigUtils
                     rule.Logger.Clear();
                     rule.Logger.LogInformation("Entities:" + ids.Count + " found", MqEventLog.EventLogLevel.DebugDetail);
 
-                    AzureConnector connector = new AzureConnector(rule);
-                    Importer.Connector = connector;
-                    Importer.AssetImporter = new AzureAssetImporter(rule) { };
+                    Importer.Connector = new AzureConnector(rule);
+                    Importer.AssetImporter = new AzureAssetImporter(rule);
                     Importer.RunSelected(ids);
                     rule.Logger.LogInformation("Ran:" + string.Join(",", ids), MqEventLog.EventLogLevel.DebugDetail);
                 }

@@ -50,12 +50,12 @@ namespace VNConfigUtils
                     foreach (var rule in rules)
                     {
                         // 10516: Remove dependency on 'client' column in DTS by directly adding an 'Excluded' value
-                        var file = rule.DtsRecord;
+                        var record = rule.DtsRecord;
                         // The Exclude field name is appended to the rule's visible-field list and
                         // saved before the connector is built from the same rule.
-                        var mcValues = file.GetFieldValueMC(ConfigurationItem.DtsFields.VisibleFields);
+                        var mcValues = record.GetFieldValueMC(ConfigurationItem.DtsFields.VisibleFields);
                         mcValues.Add(ConfigurationItem.DtsFields.Exclude.Name);
-                        file.UpdateField(ConfigurationItem.DtsFields.VisibleFields, mcValues.GetValue(), "");
+                        record.UpdateField(ConfigurationItem.DtsFields.VisibleFields, mcValues.GetValue(), "");
    
                         importer.Connector = new AzureConnector(rule);
                         // A rule whose connector says it should not continue is skipped with no
@@ -63,10 +63,10 @@ namespace VNConfigUtils
                         if (importer.Connector.ShouldContinue)
                         {
                             importer.AssetImporter = new AzureAssetImporter(rule);
-                            var ittemsToRun = new List<int> { 1 };
+                            var itemsToRun = new List<int> { 1 };
 
-                            importer.RunSelected(ittemsToRun);
-                            rule.Logger.LogInformation("Ran:" + string.Join(",", ittemsToRun), EventLogLevel.Information);
+                            importer.RunSelected(itemsToRun);
+                            rule.Logger.LogInformation("Ran:" + string.Join(",", itemsToRun), EventLogLevel.Information);
                         }
                     }
                 }
@@ -98,10 +98,10 @@ namespace VNConfigUtils
                         if (importer.Connector.ShouldContinue)
                         {
                             importer.AssetImporter = new AzureAssetImporter(rule);
-                            var ittemsToRun = new List<int> { 8 };
+                            var itemsToRun = new List<int> { 8 };
 
-                            importer.RunSelected(ittemsToRun);
-                            rule.Logger.LogInformation("Ran:" + string.Join(",", ittemsToRun), EventLogLevel.Information);
+                            importer.RunSelected(itemsToRun);
+                            rule.Logger.LogInformation("Ran:" + string.Join(",", itemsToRun), EventLogLevel.Information);
                         }
                     }
                 }
@@ -153,10 +153,10 @@ namespace VNConfigUtils
         /// This method has no try/catch, so a failure reaches the caller. Each rule runs the entity
         /// ids chosen in its EntitiesToSynchronize field instead of a fixed list.
         /// </summary>
-        public static void SyncVerbose(MqCensusSessionCore _session)
+        public static void SyncVerbose(MqCensusSessionCore session)
         {
-            var importer = new AzureImporter(_session);
-            var rules = ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.MsGraph, _session);
+            var importer = new AzureImporter(session);
+            var rules = ImportRuleCollection.LoadEnabled(ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.MsGraph, session);
             MqUtilsNET.MqEventLog.LogInformation("MSGraphImporter.SyncAll." + rules.Count());
             if (rules.Count() > 0)
             {
@@ -164,7 +164,7 @@ namespace VNConfigUtils
 
                 // The template field definition is needed to turn the rule's multi-choice values
                 // into ids.
-                var templateFields = _session.Projects.Get(VNProject.ProjTemplate.AssetsIntegrations).Fields;
+                var templateFields = session.Projects.Get(VNProject.ProjTemplate.AssetsIntegrations).Fields;
                 var fld = templateFields.GetField(ConfigurationItem.DtsFields.EntitiesToSynchronize);
 
                 
@@ -173,8 +173,7 @@ namespace VNConfigUtils
                     var idsToRun = rule.DtsRecord.GetFieldValueMC(ConfigurationItem.DtsFields.EntitiesToSynchronize).ValueIDs(fld).ToList();
                     rule.Logger.Clear();
                     rule.Logger.LogInformation("Entities:" + idsToRun.Count + " found", EventLogLevel.Information); //We got to clear now that we may want to dynamically turn off logging
-                    var connecotr = new AzureConnector(rule);
-                    importer.Connector = connecotr;
+                    importer.Connector = new AzureConnector(rule);
                     importer.AssetImporter = new AzureAssetImporter(rule);
                     
                     // Connector and asset importer are replaced on the shared importer before each
@@ -204,8 +203,8 @@ namespace VNConfigUtils
                     foreach (var rule in rules)
                     {
                         rule.Logger.Clear();
-                        var connecotr = new AzureConnector(rule);
-                        connecotr.LogAllGroups(rule);
+                        var connector = new AzureConnector(rule);
+                        connector.LogAllGroups(rule);
                     }
                 }
             }
@@ -222,22 +221,22 @@ namespace VNConfigUtils
         /// </summary>
         void DeleteAssetsFromAzureandStartImportAgain(MqCensusSessionCore session)
         {
-            var sqlGetSpecial = new SQLStatementBuilder();
+            var sql = new SQLStatementBuilder();
             var mqProject = session.Projects.Get(VNProject.ProjTemplate.Tbl_DTS);
-            sqlGetSpecial.Select(Asset.FLD_ID, "tblDts");
-            sqlGetSpecial.AddEqualCondition(Asset.DtsFields.Source_Type.Name, (int)ImportRule.SourceSystemType.MsGraph);
-            var countDeleteGroups = mqProject.DataStore(VNDataStore.DataStoreType.MqMsSql).GetRowCount(sqlGetSpecial);
+            sql.Select(Asset.FLD_ID, "tblDts");
+            sql.AddEqualCondition(Asset.DtsFields.Source_Type.Name, (int)ImportRule.SourceSystemType.MsGraph);
+            var assetCount = mqProject.DataStore(VNDataStore.DataStoreType.MqMsSql).GetRowCount(sql);
 
-            var msg = "Found:" + countDeleteGroups;
-            if (countDeleteGroups > 0)
+            var msg = "Found:" + assetCount;
+            if (assetCount > 0)
             {
-                sqlGetSpecial = new SQLStatementBuilder();
-                sqlGetSpecial.Start_Update("tblDts");
-                sqlGetSpecial.AddUpdateSet(Asset.DtsFields.To_Be_Deleted.Name, true);
+                sql = new SQLStatementBuilder();
+                sql.Start_Update("tblDts");
+                sql.AddUpdateSet(Asset.DtsFields.To_Be_Deleted.Name, true);
                 msg += " ";
-                sqlGetSpecial.AddEqualCondition(Asset.DtsFields.Source_Type.Name, (int)ImportRule.SourceSystemType.MsGraph);
+                sql.AddEqualCondition(Asset.DtsFields.Source_Type.Name, (int)ImportRule.SourceSystemType.MsGraph);
                 msg += " ";
-                msg += " and set  to bedeleted:" + mqProject.DataStore(VNDataStore.DataStoreType.MqMsSql).ExecuteNonQuery(sqlGetSpecial);
+                msg += " and set  to bedeleted:" + mqProject.DataStore(VNDataStore.DataStoreType.MqMsSql).ExecuteNonQuery(sql);
                 msg+= " Running Setup";
             }
             msg += " Starting the ImportAgain";
@@ -253,8 +252,8 @@ namespace VNConfigUtils
             var rule = ImportRuleCollection.GetFirstEnabled(ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.MsGraph,session);
             if (rule != null)
             {
-                var connecotr = new AzureConnector(rule);
-                var res = connecotr.GetUserDetailsFromAzure(userEmail);
+                var connector = new AzureConnector(rule);
+                var res = connector.GetUserDetailsFromAzure(userEmail);
                 if (string.IsNullOrWhiteSpace(res))
                 {
                     res = "Azure dind't return anything, Check the ErrorLog";

@@ -26,10 +26,10 @@ namespace VNConfigUtils
                         {
                             project.Open();
                             var dataStore = project.DataStore(VNDataStore.DataStoreType.MqMsSql);
-                            var dtsTable = new VNDBUtils.DBTable(dataStore, table);
+                            var dbTable = new VNDBUtils.DBTable(dataStore, table);
                             // A table missing from a project's store is skipped silently, so a
                             // project can list fewer than three counts.
-                            if (dtsTable.Exists())
+                            if (dbTable.Exists())
                             {
                                 var sql = new SQLStatementBuilder();
                                 sql.SelectAll(table);

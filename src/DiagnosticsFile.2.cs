@@ -48,8 +48,7 @@ namespace VNConfigUtils
         string GetHeaderUnderLine(string title)
         {
             string header = "";
-            int count = title.Length;
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < title.Length; i++)
             {
                 header += "-";
             }
@@ -94,7 +93,7 @@ namespace VNConfigUtils
 
             // The first NextValue on a rate counter returns 0, so one sample is taken, then after
             // one second a second gives real usage.
-            using PerformanceCounter _CPUPerf = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+            using PerformanceCounter cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
 
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_Processor"))
             {
@@ -112,11 +111,11 @@ namespace VNConfigUtils
                     stringBldr.AppendLine();
 
                     //      Need to call this twice to actually get a correct output
-                    _CPUPerf.NextValue();
+                    cpuCounter.NextValue();
                     // Sleeps once per processor object, so multi-socket machines take a second per
                     // socket.
                     Thread.Sleep(1000);
-                    stringBldr.Append(string.Format("CPU Usage: {0}%", Math.Round(_CPUPerf.NextValue(), 0)));
+                    stringBldr.Append(string.Format("CPU Usage: {0}%", Math.Round(cpuCounter.NextValue(), 0)));
                     stringBldr.AppendLine();
                     stringBldr.AppendLine();
                 }
@@ -163,18 +162,18 @@ namespace VNConfigUtils
             UInt64 TotRam = mInfo.TotalPhysicalMemory;
             // Available never exceeds total, so the unsigned subtraction does not wrap.
             UInt64 UsedRam = TotRam - AvRam;
-            UInt64 unitConvertAv = (1024 * 1024);
-            // Integer division happens before conversion to double, and it divides by MB though
-            // the names say GB: 8,589,934,592 bytes gives 8192.
-            double AvailableRamGB = AvRam / unitConvertAv;
-            double usedramGB = UsedRam / unitConvertAv;
-            double TotalRamGB = TotRam / unitConvertAv;
+            UInt64 bytesPerMB = (1024 * 1024);
+            // Integer division happens before conversion to double: 8,589,934,592 bytes gives
+            // 8192.
+            double AvailableRamMB = AvRam / bytesPerMB;
+            double usedRamMB = UsedRam / bytesPerMB;
+            double TotalRamMB = TotRam / bytesPerMB;
 
-            stringBldr.Append(string.Format("Total RAM: {0} MB ", TotalRamGB));
+            stringBldr.Append(string.Format("Total RAM: {0} MB ", TotalRamMB));
             stringBldr.AppendLine();
-            stringBldr.Append(string.Format("Used RAM: {0} MB ", usedramGB));
+            stringBldr.Append(string.Format("Used RAM: {0} MB ", usedRamMB));
             stringBldr.AppendLine();
-            stringBldr.Append(string.Format("Available RAM: {0} MB ", AvailableRamGB));
+            stringBldr.Append(string.Format("Available RAM: {0} MB ", AvailableRamMB));
             stringBldr.AppendLine();
             stringBldr.AppendLine();
             return stringBldr.ToString();
@@ -276,20 +275,20 @@ namespace VNConfigUtils
                     {
                         stringBldr.Append("Project: " + project.Name);
                         stringBldr.AppendLine();
-                        foreach (string tableObject in tableList)
+                        foreach (string tableName in tableList)
                         {
                             // Opened again for each table name but closed once after the loop.
                             project.Open();
                             VNDataStore datastore = project.DataStore(VNDataStore.DataStoreType.VNConfigDB);
-                            DBTable table = new DBTable (datastore, tableObject);
+                            DBTable table = new DBTable (datastore, tableName);
                             if (table.Exists())
                             {
                                 var builder = new SQLStatementBuilder();
-                                builder.SelectAll(tableObject);
+                                builder.SelectAll(tableName);
                                 // The count covers every row, since the statement has no
                                 // condition.
                                 int cnt = datastore.GetCount(builder.GetSQL());
-                                stringBldr.Append(string.Format("{0}: {1} records", tableObject, cnt));
+                                stringBldr.Append(string.Format("{0}: {1} records", tableName, cnt));
                                 stringBldr.AppendLine();
                             }
                         }

@@ -53,8 +53,7 @@ namespace VNConfigUtils
         {
             string underline = "";
 
-            int titleLength = title.Length;
-            for (int i = 0; i < titleLength; i++)
+            for (int i = 0; i < title.Length; i++)
             {
                 underline += "-";
             }

@@ -48,8 +48,8 @@ namespace VNConfigUtils
                     client.BaseURL = client.BaseURL.Replace("connect", VirtualDir.GetDefVDForView(WebView.ViewID.Operator));
                     //  Get the Session Token for the logon UserName
                     resource = "GetVZSessToken.asp";
-                    var hTTPItem = new HTTPClient.HTTPItem() { Name = "UserName", Value = logonInfo.UserName  };
-                    string sessToken = client.Get(resource, ref statusCode, hTTPItem);
+                    var httpItem = new HTTPClient.HTTPItem() { Name = "UserName", Value = logonInfo.UserName  };
+                    string sessToken = client.Get(resource, ref statusCode, httpItem);
                     if (statusCode == HttpStatusCode.OK && !(string.IsNullOrEmpty(sessToken)))
                     {
                         string response = "";
