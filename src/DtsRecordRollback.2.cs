@@ -23,37 +23,37 @@ namespace VNConfigUtils
         /// </summary>
         public void AssignAutoUnallocatedAssets(VNProject assetsProj,DateTime onlyIfUpdatedAfterTS,DateTime onlyIfAssignedAfterTS)
         {
-            string WriteToLog = "Starting to reassign assets that were checked-in by business rules...";
+            string logMessage = "Starting to reassign assets that were checked-in by business rules...";
             SQLStatementBuilder sql = new SQLStatementBuilder();
             sql.AddEqualCondition(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.Unallocated);
             sql.AddGTECondition(Asset.DtsFields.UpdatedDate, onlyIfUpdatedAfterTS);
             int[] assetIDS = assetsProj.Records.GetIDs(sql);
             if (assetIDS != null)
             {
-                WriteToLog += $"\nProcessing a total of {assetIDS.Count()} assets.";
-                MqEventLog.LogInformation(WriteToLog, MqEventLog.EventLogLevel.Information);
+                logMessage += $"\nProcessing a total of {assetIDS.Count()} assets.";
+                MqEventLog.LogInformation(logMessage, MqEventLog.EventLogLevel.Information);
                 int processedAssets = 0;
                 
                 foreach (int id in assetIDS) {
-                    WriteToLog = $"Starting to process asset with id: {id}, processed already:{processedAssets}";
-                    MqEventLog.LogInformation(WriteToLog, MqEventLog.EventLogLevel.Information);
+                    logMessage = $"Starting to process asset with id: {id}, processed already:{processedAssets}";
+                    MqEventLog.LogInformation(logMessage, MqEventLog.EventLogLevel.Information);
                     // The counter goes up before the asset is processed, so the message above
                     // shows how many assets came before this one.
                     processedAssets++;
-                    WriteToLog = $"Process asset with id: {id}";
+                    logMessage = $"Process asset with id: {id}";
                     DtsRecord assetRec = assetsProj.Records.GetRecord(id);
-                    DtsRecHistoryChange sChange = assetRec.History.LastChange(Asset.DtsFields.Status,"");
-                    if(sChange!=null)
+                    DtsRecHistoryChange statusChange = assetRec.History.LastChange(Asset.DtsFields.Status,"");
+                    if(statusChange!=null)
                     {
-                        WriteToLog +="\nThe last change to the Status field was found in the history. Checking if it was made by issueagent...";
+                        logMessage +="\nThe last change to the Status field was found in the history. Checking if it was made by issueagent...";
                         // The history user name is trimmed and lowercased before the comparison,
                         // so it only matches if the built-in Issue_Agent name is itself stored in
                         // lowercase.
-                        if (sChange.UserName.Trim().ToLower()==UserAccount.BuiltinUsers.Issue_Agent.UserName){
-                            if(sChange.PreviousValue==Asset.StatusLifeCycle.Assigned.ToString())
+                        if (statusChange.UserName.Trim().ToLower()==UserAccount.BuiltinUsers.Issue_Agent.UserName){
+                            if(statusChange.PreviousValue==Asset.StatusLifeCycle.Assigned.ToString())
                             {
-                                WriteToLog += $"\nYes, it was changed by issueagent. \nThe previous Status was 'Assigned' (in revision {sChange.Revision}). Now checking if the assignee was valid (not none, etc).";
-                                int revNum = sChange.Revision;
+                                logMessage += $"\nYes, it was changed by issueagent. \nThe previous Status was 'Assigned' (in revision {statusChange.Revision}). Now checking if the assignee was valid (not none, etc).";
+                                int revNum = statusChange.Revision;
                                 DtsRecHistoryQuery reassignedQuery = new DtsRecHistoryQuery(assetsProj);
                                 int[] reassignedFields = new int[2] { Asset.DtsFields.Allocated_To_Person.ID, Asset.DtsFields.Allocated_To_Person_MainTab.ID };
                                 // The revision filter ties the assignee lookup to the same
@@ -66,7 +66,7 @@ namespace VNConfigUtils
                                     string revUserName = revChange.PreviousValue;
                                     if(!UserAccount.ValueIsEmptyOrNone(revUserName))
                                     {
-                                        WriteToLog +=$"\nYes, the previous assignee seems valid: {revUserName}. Now checking if it's a valid user in VIZOR.";
+                                        logMessage +=$"\nYes, the previous assignee seems valid: {revUserName}. Now checking if it's a valid user in VIZOR.";
                                         // An exact name lookup is tried first. The full-name
                                         // pattern is used only when the exact lookup finds
                                         // nothing.
@@ -77,16 +77,16 @@ namespace VNConfigUtils
                                         }
                                         if(userAccount!=null)
                                         {
-                                            WriteToLog += $"\nYes, the previous assignee IS a valid user in VZ: {revUserName}. Now checking if the last assignment was after: {onlyIfAssignedAfterTS}";
+                                            logMessage += $"\nYes, the previous assignee IS a valid user in VZ: {revUserName}. Now checking if the last assignment was after: {onlyIfAssignedAfterTS}";
                                             bool isAssignedAfter = false;
                                             DtsRecHistoryQuery assignedAfterQuery = new DtsRecHistoryQuery(assetsProj);
-                                            int[] assignedChanges = new int[] { Asset.DtsFields.Status.ID };
+                                            int[] statusFields = new int[] { Asset.DtsFields.Status.ID };
                                             // Loads only the Status changes whose new value is
                                             // Assigned, dated on or after onlyIfAssignedAfterTS.
                                             // The last loaded change decides the outcome, and it
                                             // counts only if a user other than the issue agent
                                             // made it.
-                                            assignedAfterQuery.Load(onlyIfAssignedAfterTS,id, assignedChanges, $"tCurrentValue='{Asset.StatusLifeCycle.Assigned.ToString()}' ");
+                                            assignedAfterQuery.Load(onlyIfAssignedAfterTS,id, statusFields, $"tCurrentValue='{Asset.StatusLifeCycle.Assigned.ToString()}' ");
                                             if (assignedAfterQuery!=null && assignedAfterQuery.Changes.Count >0)
                                             {
                                                 DtsRecHistoryChange changeAssigned = assignedAfterQuery.Changes.Last();
@@ -99,56 +99,56 @@ namespace VNConfigUtils
                                             {
                                                 FieldValueCollection newValues = assetRec.FieldValuesToSave();
                                                 newValues.Add(Asset.DtsFields.Allocated_To_Person, userAccount.ID);
-                                                WriteToLog += $"\nReverting back to the previous assignee.\n\n==>Reassigning {id} to :{revChange.PreviousValue} - {userAccount.ID}";
+                                                logMessage += $"\nReverting back to the previous assignee.\n\n==>Reassigning {id} to :{revChange.PreviousValue} - {userAccount.ID}";
                                                 // The whole decision trail is saved in the asset's
                                                 // ActivityLog, so the record itself shows why it was
                                                 // reassigned.
-                                                newValues.Add(Asset.DtsFields.ActivityLog, WriteToLog);
+                                                newValues.Add(Asset.DtsFields.ActivityLog, logMessage);
                                                 assetRec.Update(newValues, false);
                                                 // The log text is replaced by a short pipe-separated
                                                 // summary line (action, serial number, user). The
                                                 // detailed trail was already saved to the record
                                                 // above.
-                                                WriteToLog = $"Reassigning||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{userAccount.Name}";
+                                                logMessage = $"Reassigning||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{userAccount.Name}";
                                             } else
                                             {
-                                                WriteToLog += $"\nNo, the previous assignment was NOT after: {onlyIfAssignedAfterTS} or it was made by issueagent. => Nothing to do.";
+                                                logMessage += $"\nNo, the previous assignment was NOT after: {onlyIfAssignedAfterTS} or it was made by issueagent. => Nothing to do.";
                                             }
                                             
                                         } else
                                         {
-                                            WriteToLog +=$"\nCould not re-assign the asset because no user was found for:{revChange.PreviousValue}";
+                                            logMessage +=$"\nCould not re-assign the asset because no user was found for:{revChange.PreviousValue}";
                                             // As in the reassign branch, the summary line replaces
                                             // the detailed text, so the event log gets only
                                             // "UserNotFound" with the serial number and the name.
-                                            WriteToLog = $"UserNotFound||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{revUserName}";
+                                            logMessage = $"UserNotFound||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{revUserName}";
                                         }
                                        
                                     } else
                                     {
-                                        WriteToLog +=$"\nNo, the previous assignee was invalid => Nothing to do.";
+                                        logMessage +=$"\nNo, the previous assignee was invalid => Nothing to do.";
                                     }
                                 }
                             } else
                             {
-                                WriteToLog += "\nThe previous Status was not 'Assigned' => Nothing to do.";
+                                logMessage += "\nThe previous Status was not 'Assigned' => Nothing to do.";
                             }
 
                         } else
                         {
-                            WriteToLog += $"\nNo, the last change to the Status field was not made by issueagent => Nothing to do.";
+                            logMessage += $"\nNo, the last change to the Status field was not made by issueagent => Nothing to do.";
                         }
                     } else
                     {
-                        WriteToLog += $"\nNo history change was found for the Status field => Nothing to do.";
+                        logMessage += $"\nNo history change was found for the Status field => Nothing to do.";
                     }
 
-                    MqEventLog.LogInformation(WriteToLog, MqEventLog.EventLogLevel.Information);
+                    MqEventLog.LogInformation(logMessage, MqEventLog.EventLogLevel.Information);
                 }
             } else
             {
-                WriteToLog += $"\nNo assets to process with sql:{sql.Where}";
-                MqEventLog.LogInformation(WriteToLog, MqEventLog.EventLogLevel.Information);
+                logMessage += $"\nNo assets to process with sql:{sql.Where}";
+                MqEventLog.LogInformation(logMessage, MqEventLog.EventLogLevel.Information);
             }
 
            
@@ -161,7 +161,7 @@ namespace VNConfigUtils
         /// </summary>
         private void UndoFix(VNProject assetsProj, DateTime onlyIfAssignedAfterTS)
         {
-            string WriteToLog = "Starting to FIX reassigned assets that were checked-in by buisness rules...";
+            string logMessage = "Starting to FIX reassigned assets that were checked-in by buisness rules...";
             SQLStatementBuilder sql = new SQLStatementBuilder();
             string idList = "16385,16216,16608,16800,16233,16611,16239,16488,16382,16276,16425,16319,16219,16405,16302,16797,16734,16591,16465,16236,16379,16245,16577,16222,16345,16560,16594,16308,16351,16288,16431,16474,16743,16348,16491,16640,16428,16460,16483,16291,16606,16566,16374,16211,16629,16274,16231,16248,16271,16440,16254,16397,16420,16540,16563,16228,16526,16320,16366,16406,16443,16735,16721,16363,16532,16509,16346,16300,16403,16257,16781,16675,16767,16412,16266,16289,16312,16395,16604,16349,16498,16472,16478,16329,16415,16495,16681,16369,16475,16481,16295,16487,16318,16341,16504,16398,16421,16335,16776,16670,16361,16338,16215,16793,16212,16544,16773,16275,16381,13321,16630,16667,16410,16224,16556,16533,16510,16347,16450,16404,16613,16490,16762,16384,16576,16427,16367,16244,16785,16307,16536,16473,16573,16788,16439,16794,16207,16456,16356,16502,16648,16376,16476,16791,16436,16482,16290,16313,16559,16396,16353,16210,16336,16330,16230";
             sql.AddINCondition(Asset.DtsFields.ID.Name, idList);
@@ -169,11 +169,11 @@ namespace VNConfigUtils
             int[] assetIDS = assetsProj.Records.GetIDs(sql);
             if (assetIDS != null)
             {
-                WriteToLog += $"\nProcessing a total of {assetIDS.Count()} assets.";
-                MqEventLog.LogInformation(WriteToLog, MqEventLog.EventLogLevel.Information);
+                logMessage += $"\nProcessing a total of {assetIDS.Count()} assets.";
+                MqEventLog.LogInformation(logMessage, MqEventLog.EventLogLevel.Information);
                 foreach (int id in assetIDS)
                 {
-                    WriteToLog = $"Starting to process asset with id: {id}";
+                    logMessage = $"Starting to process asset with id: {id}";
                     DtsRecord assetRec = assetsProj.Records.GetRecord(id);
                     DtsRecHistoryQuery reassignedQuery = new DtsRecHistoryQuery(assetsProj);
                     int[] reassignedFields = new int[2] { Asset.DtsFields.Allocated_To_Person.ID, Asset.DtsFields.Allocated_To_Person_MainTab.ID };
@@ -186,7 +186,7 @@ namespace VNConfigUtils
                         if (!UserAccount.ValueIsEmptyOrNone(revChange.NewValue))
                         {
                             string revUserName = revChange.NewValue;
-                            WriteToLog += $"\nYes, the previous good assignee to use will be : {revUserName}. Now checking if it's a valid user in VIZOR.";
+                            logMessage += $"\nYes, the previous good assignee to use will be : {revUserName}. Now checking if it's a valid user in VIZOR.";
                             UserAccount userAccount = assetsProj.Session.UserAccounts.FirstWithName(revUserName);
                             if (userAccount == null)
                             {
@@ -200,38 +200,38 @@ namespace VNConfigUtils
                             }
                             if (userAccount != null)
                             {
-                                WriteToLog += $"\nYes, the good assignee IS a valid user in VZ: {revUserName}";
+                                logMessage += $"\nYes, the good assignee IS a valid user in VZ: {revUserName}";
                                 FieldValueCollection newValues = assetRec.FieldValuesToSave();
                                 newValues.Add(Asset.DtsFields.Allocated_To_Person, userAccount.ID);
                                 newValues.Add(Asset.DtsFields.Status, (int)Asset.StatusLifeCycle.Assigned);
                                 assetRec.Update(newValues, false);
-                                WriteToLog += $"\nReverting back to the previous assignee.\n\n==>Reassigning||{id}||{userAccount.ID}";
-                                WriteToLog = $"Reassigning||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{userAccount.Name}";
+                                logMessage += $"\nReverting back to the previous assignee.\n\n==>Reassigning||{id}||{userAccount.ID}";
+                                logMessage = $"Reassigning||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{userAccount.Name}";
                             }
                             else
                             {
-                                WriteToLog += $"\nCould not re-assign the asset because no user was found for:{revUserName}";
-                                WriteToLog = $"UserNotFound||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{revUserName}";
+                                logMessage += $"\nCould not re-assign the asset because no user was found for:{revUserName}";
+                                logMessage = $"UserNotFound||{assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber)}|{revUserName}";
                             }
 
                         }
                         else
                         {
-                            WriteToLog += $"\nNo, the previous assignee was invalid => Nothing to do.";
+                            logMessage += $"\nNo, the previous assignee was invalid => Nothing to do.";
                         }
                     }
                     else
                     {
-                        WriteToLog += $"\nNo history change was found for Alocated to Person before 2022-12-19 => Nothing to do.";
+                        logMessage += $"\nNo history change was found for Alocated to Person before 2022-12-19 => Nothing to do.";
                     }
 
-                    MqEventLog.LogInformation(WriteToLog, MqEventLog.EventLogLevel.Information);
+                    MqEventLog.LogInformation(logMessage, MqEventLog.EventLogLevel.Information);
                 }
             }
             else
             {
-                WriteToLog += $"\nNo assets to process with sql:{sql.Where}";
-                MqEventLog.LogInformation(WriteToLog, MqEventLog.EventLogLevel.Information);
+                logMessage += $"\nNo assets to process with sql:{sql.Where}";
+                MqEventLog.LogInformation(logMessage, MqEventLog.EventLogLevel.Information);
             }
         }
 
@@ -406,11 +406,11 @@ namespace VNConfigUtils
                         // import is not cleared again.
                         if (!String.IsNullOrEmpty(previousValue))
                         {
-                            string snote = $"Reverting back to the previous value from before the import from {rollbackFromLastimportSource}";
+                            string note = $"Reverting back to the previous value from before the import from {rollbackFromLastimportSource}";
                             FieldValueCollection newFieldValues = new FieldValueCollection(proj);
                             // The note is stored with the change, so the record's history shows
                             // which import was undone.
-                            newFieldValues.Add(field, previousValue, snote);
+                            newFieldValues.Add(field, previousValue, note);
 
                             MqEventLog.LogInformation("Will rollback the field " + field.GID + " for record " + recordID + " to " + previousValue);
                             rec.Update(newFieldValues);

@@ -71,10 +71,10 @@ namespace VNConfigUtils
                                 query.Load(DateTime.MinValue, assetID,fields2Check,"nRevisionNumber="+revNoForQuery,0);
                                 if (query.Changes != null)
                                 {
-                                    DtsRecHistoryChange changePerf = query.Changes.FirstOrDefault();
-                                    if (changePerf != null)
+                                    DtsRecHistoryChange assigneeChange = query.Changes.FirstOrDefault();
+                                    if (assigneeChange != null)
                                     {
-                                        string previousAssetAssignee = changePerf.PreviousValue;
+                                        string previousAssetAssignee = assigneeChange.PreviousValue;
                                         if (!UserAccount.ValueIsEmptyOrNone(previousAssetAssignee))
                                         {
                                             tmpMessage += "\nYes, the previous assignee seems valid: " + previousAssetAssignee +
@@ -97,20 +97,20 @@ namespace VNConfigUtils
                                                 //as if the assignment is done eally by mistake or so, then by the time it will be updated,
                                                 //the assignment date will be already after the 13rd December
                                                 bool doReassign = false;
-                                                var lastAssetStatusChange=new DtsRecHistoryQuery(assetsProj);
+                                                var assignedStatusQuery=new DtsRecHistoryQuery(assetsProj);
                                                 int[] fields2Check2 = new int[1] { Asset.DtsFields.Status.ID };
                                                 string qryStr = "tCurrentValue='"+Asset.StatusLifeCycle.Assigned.ToString()+"' ";
                                                 // Only Status changes to Assigned dated from
                                                 // onlyIfAssignedAfterTS are loaded. An asset with
                                                 // none of them keeps doReassign false.
-                                                lastAssetStatusChange.Load(onlyIfAssignedAfterTS, assetID, fields2Check2, qryStr, 0);
-                                                if(lastAssetStatusChange != null && lastAssetStatusChange.Changes.Count>0)
+                                                assignedStatusQuery.Load(onlyIfAssignedAfterTS, assetID, fields2Check2, qryStr, 0);
+                                                if(assignedStatusQuery != null && assignedStatusQuery.Changes.Count>0)
                                                 {
                                                     // The last entry is taken as the most recent
                                                     // assignment. The reassignment happens only if that
                                                     // assignment was made by someone other than
                                                     // Issue_Agent.
-                                                    var latestAssetStatusChange=lastAssetStatusChange.Changes.Last();
+                                                    var latestAssetStatusChange=assignedStatusQuery.Changes.Last();
                                                     if(latestAssetStatusChange!=null && 
                                                         latestAssetStatusChange.UserName.Trim().ToLower() != UserAccount.BuiltinUsers.Issue_Agent.UserName)
                                                     {
@@ -123,7 +123,7 @@ namespace VNConfigUtils
                                                     FieldValueCollection fv = asset.FieldValuesToSave();
                                                     fv.Add(Asset.DtsFields.Allocated_To_Person, assetAssignee.ID);
                                                     tmpMessage += "\nReverting back to the previous assignee.\n\n" +
-                                                        "==>Reassigning " + assetID +" to :" + changePerf.PreviousValue + " - " + assetAssignee.ID;
+                                                        "==>Reassigning " + assetID +" to :" + assigneeChange.PreviousValue + " - " + assetAssignee.ID;
 
                                                     fv.Add(Asset.DtsFields.ActivityLog, tmpMessage);
                                                     // In simulation the record is not written, but the
@@ -150,7 +150,7 @@ namespace VNConfigUtils
                                             }
                                             else
                                             {
-                                                tmpMessage += "\nCould not re-assign the asset because no user was found for:" + changePerf.PreviousValue;
+                                                tmpMessage += "\nCould not re-assign the asset because no user was found for:" + assigneeChange.PreviousValue;
                                                 // This uses the same delimited layout as the success
                                                 // line, "UserNotFound||serial|name", so both
                                                 // outcomes can be filtered out of the event log.
@@ -161,7 +161,7 @@ namespace VNConfigUtils
                                         {
                                             tmpMessage += "\nNo, the previous assignee was invalid => Nothing to do.";
                                         }
-                                    } //end prerf!=null
+                                    } //end assigneeChange!=null
                                 } //else no DB (config) change was made for Assigning to Person => the asset was reassigned by properties
                             }
                             else
@@ -214,13 +214,13 @@ namespace VNConfigUtils
                     var asset = assetsProj.Records.GetRecord(assetID, false);
 
                     //find last assigned user BEFORE rollback date
-                    var lastValueToReinstate = new DtsRecHistoryQuery(assetsProj);
-                    int[] fields2Check2 = new int[2] { Asset.DtsFields.Allocated_To_Person.ID, Asset.DtsFields.Allocated_To_Person_MainTab.ID }; 
+                    var assigneeHistoryQuery = new DtsRecHistoryQuery(assetsProj);
+                    int[] fields2Check = new int[2] { Asset.DtsFields.Allocated_To_Person.ID, Asset.DtsFields.Allocated_To_Person_MainTab.ID }; 
                     // Changes dated from onlyIfAssignedAfterTS and before a fixed cutoff, not made
                     // by Issue_Agent, are considered. The last one is treated as the good
                     // assignment.
-                    lastValueToReinstate.Load(onlyIfAssignedAfterTS, assetID, fields2Check2, "dDate< '2022-12-19' AND tName<> '"+UserAccount.BuiltinUsers.Issue_Agent.UserName+"' ", 0);
-                    var latestValueToReinstate = lastValueToReinstate.Changes.LastOrDefault();
+                    assigneeHistoryQuery.Load(onlyIfAssignedAfterTS, assetID, fields2Check, "dDate< '2022-12-19' AND tName<> '"+UserAccount.BuiltinUsers.Issue_Agent.UserName+"' ", 0);
+                    var latestValueToReinstate = assigneeHistoryQuery.Changes.LastOrDefault();
                     if (latestValueToReinstate != null)
                        {
                         if (!UserAccount.ValueIsEmptyOrNone(latestValueToReinstate.NewValue))
@@ -314,11 +314,11 @@ namespace VNConfigUtils
 
             MqEventLog.LogInformation("sql=" + sqlb.ToString(), MqEventLog.EventLogLevel.Informational);
 
-            DataSet creditGroup = assetsProj.ExecuteQuery(sqlb);
+            DataSet results = assetsProj.ExecuteQuery(sqlb);
 
-            if (creditGroup.Tables[0].Rows.Count > 0)
+            if (results.Tables[0].Rows.Count > 0)
             {
-                foreach (DataRow row in creditGroup.Tables[0].Rows)
+                foreach (DataRow row in results.Tables[0].Rows)
                 {
                     int recID = VNDataRow.GetL(row, "nRecordID");
                     int revNum = VNDataRow.GetL(row, "nRevisionNumber");
@@ -372,13 +372,13 @@ namespace VNConfigUtils
 
             MqEventLog.LogInformation("sql=" + sqlb.ToString(), MqEventLog.EventLogLevel.Informational);
 
-            DataSet creditGroup = proj.ExecuteQuery(sqlb);
+            DataSet results = proj.ExecuteQuery(sqlb);
 
             int numRecsUpdated = 0;
 
-            if (creditGroup.Tables[0].Rows.Count > 0)
+            if (results.Tables[0].Rows.Count > 0)
             {
-                foreach (DataRow row in creditGroup.Tables[0].Rows)
+                foreach (DataRow row in results.Tables[0].Rows)
                 {
                     int recID = VNDataRow.GetL(row, "nRecordID");
                     int revNum = VNDataRow.GetL(row, "nRevisionNumber");
@@ -428,13 +428,13 @@ namespace VNConfigUtils
 
             MqEventLog.LogInformation("sql=" + sqlb.ToString(), MqEventLog.EventLogLevel.Informational);
 
-            DataSet creditGroup = proj.ExecuteQuery(sqlb);
+            DataSet results = proj.ExecuteQuery(sqlb);
 
             int numRecsUpdated = 0;
 
-            if (creditGroup.Tables[0].Rows.Count > 0)
+            if (results.Tables[0].Rows.Count > 0)
             {
-                foreach (DataRow row in creditGroup.Tables[0].Rows)
+                foreach (DataRow row in results.Tables[0].Rows)
                 {
                     int recID = VNDataRow.GetL(row, "nRecordID");
                     int revNum = VNDataRow.GetL(row, "nRevisionNumber");
@@ -748,14 +748,14 @@ namespace VNConfigUtils
 					.DataStore(VNDBUtils.VNDataStore.DataStoreType.CachedDbReadOnly)
 					.ExecuteScalar(sqlFinal));
 
-                string message_ = string.Format("After the roll back, Last count {0}, \nSQL used to check: {1} \n", totalCount, sqlFinal);
-                MqEventLog.LogInformation(message_);
+                string message = string.Format("After the roll back, Last count {0}, \nSQL used to check: {1} \n", totalCount, sqlFinal);
+                MqEventLog.LogInformation(message);
 				// The count and the SQL are both logged and submitted through VZClientVNS under
 				// VIZOR_Help / Setups.
 				new MqCenCore.VZClientVNS().SubmitTicket(
                     project.Session.PublicURL(), 
                     string.Format("After the roll back, Last count {0} ", totalCount),
-					message_ + "<Local Computer Info>",
+					message + "<Local Computer Info>",
                     VZClientVNS.Category.VIZOR_Help, VZClientVNS.Subcategory.Setups);
 			}
 			catch (Exception ex)
@@ -819,12 +819,12 @@ namespace VNConfigUtils
 		{
 			try
 			{
-				int[] ids = session.OpenProject(8, true).Records.GetIDs(targetUsersQry);
+				int[] ids = session.OpenProject((int)VNProject.ProjTemplate.Users, true).Records.GetIDs(targetUsersQry);
 				if (ids != null && ids.Length > 0)
 				{
 					MqEventLog.LogInformation(string.Format("ReassignAssetsToUsersThatWereAssignedOnDate: total of possible users: {0}", ids.Length), MqEventLog.EventLogLevel.Informational);
 
-					VNProject assetProj = session.OpenProject(15, true);
+					VNProject assetProj = session.OpenProject((int)VNProject.ProjTemplate.Asset, true);
 					Field assignToUserField = assetProj.Fields.GetField(Asset.DtsFields.Allocated_To_Person);
 					// History is searched across every field stored in the same database column as
 					// Allocated_To_Person, so a change made through any of them is found.

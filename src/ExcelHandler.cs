@@ -20,7 +20,7 @@ namespace VNConfigUtils
 		private bool _debug;
 		private bool waitForThreads;
 
-		public ExcelHandler(MqCensusSessionCore session, bool debug) : base()
+		public ExcelHandler(MqCensusSessionCore session, bool debug)
 		{
 			_session = session;
 			_debug = debug;
@@ -50,7 +50,7 @@ namespace VNConfigUtils
 
 		private string ExcelArguments(string[] arguments, out bool debug)
 		{
-			string FilePath = string.Empty;
+			string filePath = string.Empty;
 			debug = false;
 			// The constructor's debug flag forces debug on, and a "d" argument can only add to it.
 			if (_debug)
@@ -74,8 +74,7 @@ namespace VNConfigUtils
 						}
 						else
 						{
-							string path = arg;
-							parts.Add(path);
+							parts.Add(arg);
 						}
 					}
 				}
@@ -86,28 +85,28 @@ namespace VNConfigUtils
 				// If the joined path is not an existing file, the empty string is returned.
 				if (File.Exists(expandedPath))
 				{
-					FilePath = expandedPath;
+					filePath = expandedPath;
 				}
 			}
 
-			return FilePath;
+			return filePath;
 		}
 
 		internal void ImportUsersFromExcel(string[] arguments)
 		{
 			int batchSize = 100;
 			int createFiles = 10;
-			string FilePath = ExcelArguments(arguments, out var debug);
+			string filePath = ExcelArguments(arguments, out var debug);
 			
 			ExcelImporter excelImporter = new ExcelImporter(_session, debug, batchSize, createFiles);
-			if (excelImporter.AnythingToImport(ImportEntityType.Users, FilePath))
+			if (excelImporter.AnythingToImport(ImportEntityType.Users, filePath))
 			{
 				VNProject cmidbaTest = _session.OpenProject((int) ProjTemplate.CMIDBATest);
 				ExcelImporter.SetupUsers(cmidbaTest);
 				ExcelImporter.DisableScheduledImport(
 					cmidbaTest, DtsConfigId.ImportXLSXUsers);
 
-				excelImporter.ImportUsers(true, FilePath);
+				excelImporter.ImportUsers(true, filePath);
 				waitForThreads = true;
 			}
 		}
@@ -124,9 +123,9 @@ namespace VNConfigUtils
 			{
 				// Any path that is not an existing file is read as a directory of top-level files.
 				// Directory.GetFiles throws if that directory does not exist.
-				string[] Files = Directory.GetFiles(path);
+				string[] files = Directory.GetFiles(path);
 				ExcelImporter excelImporter = new ExcelImporter(_session);
-				errors = excelImporter.ValidateFiles(Files, configuration);
+				errors = excelImporter.ValidateFiles(files, configuration);
 			}
 			return errors;
 		}
@@ -142,14 +141,14 @@ namespace VNConfigUtils
 			//CMIDBATest Project
 			DtsRecord dtsRecord = cmidbaTest.Records.GetRecord((int)DtsRecType.ImportScanindexesImportScanindexes, false);
 			// The same values go to both records: enabled, interval 2, interval units 2.
-			FieldValueCollection Fvc = cmidbaTest.FieldValuesToSave();
-			Fvc.Add(ConfigurationItem.DtsFields.Enabled, 1);
-			Fvc.Add(ConfigurationItem.DtsFields.Interval, (int) 2);
-			Fvc.Add(ConfigurationItem.DtsFields.IntervalUnits, (int) 2);
-			dtsRecord.Update(Fvc);
+			FieldValueCollection fieldValues = cmidbaTest.FieldValuesToSave();
+			fieldValues.Add(ConfigurationItem.DtsFields.Enabled, 1);
+			fieldValues.Add(ConfigurationItem.DtsFields.Interval, 2);
+			fieldValues.Add(ConfigurationItem.DtsFields.IntervalUnits, 2);
+			dtsRecord.Update(fieldValues);
 
 			dtsRecord = cmidbaTest.Records.GetRecord((int)DtsRecType.ImportVerifyIndexesImportVerifyIndexes, false);
-			dtsRecord.Update(Fvc);
+			dtsRecord.Update(fieldValues);
 		}
 	}
 }

@@ -58,7 +58,7 @@ namespace VNConfigUtils
                     DataTable report_data = GetData_LostAndRepairTickets(fromDate);
                     // Assignment rows are appended to the ticket table, so ticket rows come first
                     // in the CSV.
-                    FillData_AsssetsAssignedInPeriod(fromDate, report_data);
+                    FillData_AssetsAssignedInPeriod(fromDate, report_data);
                     CSV.DataTableToCSVFile(report_data, generatedFilePath, true);
                     //---
                 }
@@ -99,7 +99,7 @@ namespace VNConfigUtils
             return reportTable;
         }
 
-        private void FillData_AsssetsAssignedInPeriod(DateTime fromDate, DataTable tableToFill)
+        private void FillData_AssetsAssignedInPeriod(DateTime fromDate, DataTable tableToFill)
         {
             try
             {
@@ -120,7 +120,7 @@ namespace VNConfigUtils
                     {
                         // One row per status change, so an asset deployed more than once in the
                         // period appears once for each deployment.
-                        AddOneAsssetsAssignedRow(tableToFill, change.DtsRecordID, change);
+                        AddOneAssetsAssignedRow(tableToFill, change.DtsRecordID, change);
                     }
                 }
             }
@@ -130,7 +130,7 @@ namespace VNConfigUtils
             }
         }
 
-        private void AddOneAsssetsAssignedRow(DataTable tableToFill, int assetID, DtsRecHistoryChange histRec)
+        private void AddOneAssetsAssignedRow(DataTable tableToFill, int assetID, DtsRecHistoryChange histRec)
         {
             try
             {
