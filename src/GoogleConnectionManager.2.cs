@@ -155,12 +155,12 @@ namespace VNConfigUtils
                             ImportRule importRule = ImportRuleCollection.Get(integrationID, _session);
                             if (importRule != null)
                             {
-                                Task<bool> openSessiontask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
+                                Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
 
                                 // Waits up to three hours (10800000 ms) for the session to open;
                                 // on a timeout or a false result this entity type is skipped
                                 // without logging.
-                                if (openSessiontask.Wait(10800000) && openSessiontask.Result)
+                                if (openSessionTask.Wait(10800000) && openSessionTask.Result)
                                 {
                                     GoogleConnector googleConnector = client.GetGoogleConnector_OpenSession(integrationID);
                                     if (syncEntity == ImportRule.ImportEntityType.Users)
@@ -213,9 +213,9 @@ namespace VNConfigUtils
                     ImportRule importRule = ImportRuleCollection.Get(integrationID, _session);
                     if (importRule != null)
                     {
-                        Task<bool> openSessiontask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
+                        Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
 
-                        if (openSessiontask.Wait(10800000) && openSessiontask.Result)
+                        if (openSessionTask.Wait(10800000) && openSessionTask.Result)
                         {
                             GoogleAssetImporter assetImporter = new GoogleAssetImporter(client.SessionDispatcher.Get(importRule.ID), _session, importRule);
                             ImportProcessParameters parameters = new ImportProcessParameters() { QueryNewEntitiesOnly = true, UseImportContinuation = false};
@@ -248,9 +248,9 @@ namespace VNConfigUtils
                     ImportRule importRule = ImportRuleCollection.Get(integrationID, _session);
                     if (importRule != null)
                     {
-                        Task<bool> openSessiontask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
+                        Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
 
-                        if (openSessiontask.Wait(10800000) && openSessiontask.Result)
+                        if (openSessionTask.Wait(10800000) && openSessionTask.Result)
                         {
                             GoogleAssetImporter assetImporter = new GoogleAssetImporter(client.SessionDispatcher.Get(importRule.ID), _session, importRule);
                             GoogleAssetImporter.ReconciliationParams parameters = new GoogleAssetImporter.ReconciliationParams();
@@ -278,9 +278,9 @@ namespace VNConfigUtils
             try
             {
                 List<AssetBase> assetsBaseToUpdate = new List<AssetBase>();
-                foreach (var baseASSET in assetsToUpdate)
+                foreach (var asset in assetsToUpdate)
                 {
-                    assetsBaseToUpdate.Add(baseASSET);
+                    assetsBaseToUpdate.Add(asset);
                 }
 
                 ImportProcessParameters parameters = new ImportProcessParameters();
@@ -377,8 +377,8 @@ namespace VNConfigUtils
 
                     if (importRule != null)
                     {
-                        Task<bool> openSessiontask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
-                        if (openSessiontask.Wait(10800000) && openSessiontask.Result)
+                        Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
+                        if (openSessionTask.Wait(10800000) && openSessionTask.Result)
                         {
                             GoogleGroup.LogAllGroups(client.SessionDispatcher.Get(integrationID), importRule);
                         }
@@ -475,9 +475,9 @@ namespace VNConfigUtils
                 _session.OpenProject((int)VNProject.ProjTemplate.VZConnGoogleDevice, true);
                 GSuiteClient client = new GSuiteClient(_session);
                 ImportRule importRule = ImportRuleCollection.Get(integrationID, _session);
-                Task<bool> openSessiontask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
+                Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, redirectURI);
 
-                if (openSessiontask.Wait(60000) && openSessiontask.Result)
+                if (openSessionTask.Wait(60000) && openSessionTask.Result)
                 {
                     googleConnector = new GoogleConnector(importRule, client.SessionDispatcher.Get(integrationID));
                 }

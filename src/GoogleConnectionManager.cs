@@ -48,9 +48,9 @@ namespace VNConfigUtils
             var integrationIDs = _session.ConfigurationItems.GetGoogleIntegrationIDs();
             if (integrationIDs != null)
             {
-                var memberAccess = expression.Body as MethodCallExpression;
-                if (memberAccess != null) {
-                    System.Reflection.MethodInfo method = memberAccess.Method;
+                var methodCall = expression.Body as MethodCallExpression;
+                if (methodCall != null) {
+                    System.Reflection.MethodInfo method = methodCall.Method;
                     if (method != null)
                     {
                         MqEventLog.LogInformation("Preparing to execute the method " + method.Name + " on " + integrationIDs.Count() + " Google integrations. ");

@@ -43,11 +43,11 @@ namespace VNConfigUtils
 
                         foreach (var id in ids)
                         {
-                            var gc = GetGoogleConnector_OpenSession(id);
+                            var connector = GetGoogleConnector_OpenSession(id);
                             // An integration whose session could not be opened within a minute is
                             // skipped but still counted in the progress total.
-                            if (gc != null)
-                                method.Invoke(gc, parameters);
+                            if (connector != null)
+                                method.Invoke(connector, parameters);
 
                             ++counter;
                             // Logs after the first integration and then every 400th, so with 1000
@@ -80,10 +80,10 @@ namespace VNConfigUtils
                 ConfigurationSetup conf = new ConfigurationSetup(configProject);
                 conf.Setup_LogFields();
 
-                UsersSetupData usm = new UsersSetupData(_session.Projects.GetUsersProject());
-                usm.CreateUsers();
+                UsersSetupData usersSetup = new UsersSetupData(_session.Projects.GetUsersProject());
+                usersSetup.CreateUsers();
 
-                Uri ru = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
+                Uri callbackUrl = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
 
                 foreach (var id in _session.ConfigurationItems.GetGoogleIntegrationIDs())
                 {
@@ -101,31 +101,31 @@ namespace VNConfigUtils
                         // both AD and Asset opens two sessions per integration.
                         foreach (ImportRule.ImportEntityType type in syncEntities)
                         {
-                            GSuiteClient c = new GSuiteClient(_session);
-                            var ii = ImportRuleCollection.Get(id, _session);
-                            if (ii != null)
+                            GSuiteClient client = new GSuiteClient(_session);
+                            var importRule = ImportRuleCollection.Get(id, _session);
+                            if (importRule != null)
                             {
-                                Task<bool> result = c.SessionDispatcher.OpenSessionNonInteractive(ii, c, ru);
+                                Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, callbackUrl);
                                 // Waits up to 10,800,000 ms, which is three hours, for the
                                 // session. On timeout or a false result this entity type is
                                 // silently skipped for this integration.
-                                if (result.Wait(10800000))
+                                if (openSessionTask.Wait(10800000))
                                 {
-                                    if (result.Result)
+                                    if (openSessionTask.Result)
                                     {
-                                        GoogleConnector gc = c.GetGoogleConnector_OpenSession(id);
+                                        GoogleConnector connector = client.GetGoogleConnector_OpenSession(id);
 
                                         // OUs are synced before users, so the user sync can place
                                         // accounts into org units that already exist.
                                         if (type == ImportRule.ImportEntityType.AD)
                                         {
-                                            gc.SyncOUs();
-                                            c.SyncUsers(ii);
+                                            connector.SyncOUs();
+                                            client.SyncUsers(importRule);
                                         }
 
                                         if (type == ImportRule.ImportEntityType.Asset)
                                         {
-                                            gc.SyncDevices(parameters);
+                                            connector.SyncDevices(parameters);
                                             // The health check takes only the session and runs
                                             // once per integration, after every device sync rather
                                             // than once at the end.
@@ -150,22 +150,22 @@ namespace VNConfigUtils
         {
             try
             {
-                Uri ru = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
+                Uri callbackUrl = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
                 foreach (var id in _session.ConfigurationItems.GetGoogleIntegrationIDs())
                 {
-                    GSuiteClient c = new GSuiteClient(_session);
-                    var ii = ImportRuleCollection.Get(id, _session);
-                    if (ii != null)
+                    GSuiteClient client = new GSuiteClient(_session);
+                    var importRule = ImportRuleCollection.Get(id, _session);
+                    if (importRule != null)
                     {
-                        Task<bool> result = c.SessionDispatcher.OpenSessionNonInteractive(ii, c, ru);
-                        if (result.Wait(10800000))
+                        Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, callbackUrl);
+                        if (openSessionTask.Wait(10800000))
                         {
-                            if (result.Result)
+                            if (openSessionTask.Result)
                             {
-                                GoogleAssetImporter ai = new GoogleAssetImporter(
-                                                    c.SessionDispatcher.Get(ii.ID),
+                                GoogleAssetImporter importer = new GoogleAssetImporter(
+                                                    client.SessionDispatcher.Get(importRule.ID),
                                                     _session,
-                                                    ii);
+                                                    importRule);
 
                                 // Restricts the import to entities not yet known, and starts fresh
                                 // instead of continuing from a saved import position.
@@ -175,7 +175,7 @@ namespace VNConfigUtils
                                     UseImportContinuation = false
                                 };
 
-                                ai.Import(parameters);
+                                importer.Import(parameters);
                             }
                         }
                     }
@@ -191,23 +191,23 @@ namespace VNConfigUtils
         {
             try
             {
-                Uri ru = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
+                Uri callbackUrl = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
                 foreach (var id in _session.ConfigurationItems.GetGoogleIntegrationIDs())
                 {
-                    GSuiteClient c = new GSuiteClient(_session);
-                    var ii = ImportRuleCollection.Get(id, _session);
+                    GSuiteClient client = new GSuiteClient(_session);
+                    var importRule = ImportRuleCollection.Get(id, _session);
 
-                    if (ii != null)
+                    if (importRule != null)
                     {
-                        Task<bool> result = c.SessionDispatcher.OpenSessionNonInteractive(ii, c, ru);
-                        if (result.Wait(10800000))
+                        Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, callbackUrl);
+                        if (openSessionTask.Wait(10800000))
                         {
-                            if (result.Result)
+                            if (openSessionTask.Result)
                             {
                                 GoogleAssetImporter adder = new GoogleAssetImporter(
-                                                        c.SessionDispatcher.Get(ii.ID),
+                                                        client.SessionDispatcher.Get(importRule.ID),
                                                         _session,
-                                                        ii);
+                                                        importRule);
                                 // Adds devices missing from the inventory without touching those
                                 // that already exist.
                                 adder.AddIfMissing(false);
@@ -287,13 +287,13 @@ namespace VNConfigUtils
                 UserAccount user = _session.UserAccounts.Get(userID);
                 if (user != null)
                 {
-                    Uri ru = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
+                    Uri callbackUrl = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
 
                     VNProject proj = _session.Projects.Get(VNProject.ProjTemplate.Integration_AssetSchema);
 
                     foreach (var id in _session.ConfigurationItems.GetGoogleIntegrationIDs())
                     {
-                        var ii = ImportRuleCollection.Get(id, _session);
+                        var importRule = ImportRuleCollection.Get(id, _session);
                     }
                 }
             }
@@ -313,10 +313,10 @@ namespace VNConfigUtils
             {
                 foreach (var id in _session.ConfigurationItems.GetGoogleIntegrationIDs())
                 {
-                    GoogleConnector gc = GetGoogleConnector_OpenSession(id);
-                    if (gc != null)
+                    GoogleConnector connector = GetGoogleConnector_OpenSession(id);
+                    if (connector != null)
                     {
-                        gc.CountDevices();
+                        connector.CountDevices();
                     }
                 }
             }
@@ -330,19 +330,19 @@ namespace VNConfigUtils
         {
             try
             {
-                Uri ru = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
+                Uri callbackUrl = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
                 foreach (var id in _session.ConfigurationItems.GetGoogleIntegrationIDs())
                 {
-                    GSuiteClient c = new GSuiteClient(_session);
-                    var ii = ImportRuleCollection.Get(id, _session);
-                    if (ii != null)
+                    GSuiteClient client = new GSuiteClient(_session);
+                    var importRule = ImportRuleCollection.Get(id, _session);
+                    if (importRule != null)
                     {
-                        Task<bool> result = c.SessionDispatcher.OpenSessionNonInteractive(ii, c, ru);
-                        if (result.Wait(10800000))
+                        Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, callbackUrl);
+                        if (openSessionTask.Wait(10800000))
                         {
-                            if (result.Result)
+                            if (openSessionTask.Result)
                             {
-                                GoogleGroup.LogAllGroups(c.SessionDispatcher.Get(id), ii);
+                                GoogleGroup.LogAllGroups(client.SessionDispatcher.Get(id), importRule);
                             }
                         }
                     }
@@ -366,10 +366,10 @@ namespace VNConfigUtils
             {
                 foreach (var id in _session.ConfigurationItems.GetGoogleIntegrationIDs())
                 {
-                    GoogleConnector gc = GetGoogleConnector_OpenSession(id);
-                    if (gc != null)
+                    GoogleConnector connector = GetGoogleConnector_OpenSession(id);
+                    if (connector != null)
                     {
-                        device = gc.GetDeviceDetailsFromGoogle(sn);
+                        device = connector.GetDeviceDetailsFromGoogle(sn);
                         if (device != null)
                         {
                             result = true;
@@ -391,20 +391,20 @@ namespace VNConfigUtils
         /// </summary>
         public GoogleConnector GetGoogleConnector_OpenSession(int integrationID)
         {
-            GoogleConnector d = null;
+            GoogleConnector connector = null;
             try
             {
-                Uri ru = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
-                GSuiteClient c = new GSuiteClient(_session);
-                var ii = ImportRuleCollection.Get(integrationID, _session);
+                Uri callbackUrl = new Uri(_session.PublicURL() + "gsuite/SyncWhatever");
+                GSuiteClient client = new GSuiteClient(_session);
+                var importRule = ImportRuleCollection.Get(integrationID, _session);
                 // No null check on the import rule here, unlike the other loops, so a missing rule
                 // surfaces only as a logged exception and a null result.
-                Task<bool> result = c.SessionDispatcher.OpenSessionNonInteractive(ii, c, ru);
-                if (result.Wait(60000))
+                Task<bool> openSessionTask = client.SessionDispatcher.OpenSessionNonInteractive(importRule, client, callbackUrl);
+                if (openSessionTask.Wait(60000))
                 {
-                    if (result.Result)
+                    if (openSessionTask.Result)
                     {
-                        d = new GoogleConnector(ii, c.SessionDispatcher.Get(integrationID));
+                        connector = new GoogleConnector(importRule, client.SessionDispatcher.Get(integrationID));
                     }
                 }
 
@@ -413,7 +413,7 @@ namespace VNConfigUtils
             {
                 MqEventLog.LogError(ex);
             }
-            return d;
+            return connector;
         }
 
         /// <summary>
