@@ -25,11 +25,11 @@ namespace VNConfigUtils
 				string file1 = rpt.GenerateFile(reportParams);
 				// Looks up a report with the same caption in the Assets project and appends its
 				// rows to the first file.
-				Report rptExtensionsReport = project.Session.Projects.Get(VNProject.ProjTemplate.Assets).Reports.GetFirstWithCaption(rpt.Caption);
+				Report assetsReport = project.Session.Projects.Get(VNProject.ProjTemplate.Assets).Reports.GetFirstWithCaption(rpt.Caption);
 
-				if (rptExtensionsReport != null)
+				if (assetsReport != null)
 				{
-					string file2 = rptExtensionsReport.GenerateFile(reportParams);
+					string file2 = assetsReport.GenerateFile(reportParams);
 					MergeCSVFiles(file1, file2);
 				}
 				MqEventLog.LogInformation("Report " + rpt.Caption + " from " + project.Name + " was generated in the path:\n" + file1, MqEventLog.EventLogLevel.Medium);

@@ -21,11 +21,11 @@ namespace VNConfigUtils
                 MqEventLog.LogInformation("Generating Report " + rpt.Caption + " from " + project.Name);
                 var paras = new Report.ReportParams {Format = Report.Format.CommaSeparatedValue};
                 var file = rpt.GenerateFile( paras);
-                var serviceCensusRule = project.Session.Projects.Get(VNProject.ProjTemplate.Tbl_DTS).Reports.GetFirstWithCaption(rpt.Caption);
-                if (serviceCensusRule != null)
+                var dtsReport = project.Session.Projects.Get(VNProject.ProjTemplate.Tbl_DTS).Reports.GetFirstWithCaption(rpt.Caption);
+                if (dtsReport != null)
                 {
-                    var file1 = serviceCensusRule.GenerateFile( paras);
-                    MergeCSVFiles(file, file1);
+                    var dtsFile = dtsReport.GenerateFile( paras);
+                    MergeCSVFiles(file, dtsFile);
                 }
                 MqEventLog.LogInformation("Report " + rpt.Caption + " from " + project.Name+ " was generated in the path:\n"+file);
             }
@@ -37,21 +37,20 @@ namespace VNConfigUtils
         /// </summary>
         void MergeCSVFiles(string file1, string file2)
         {
-            string skipFirstLine;
+            string rowsAfterHeader;
 
             using (var reader = new StreamReader(file2))
             {
                 // Discards the header so it is not repeated in the middle of the merged file.
                 reader.ReadLine();
-                skipFirstLine = reader.ReadToEnd();
+                rowsAfterHeader = reader.ReadToEnd();
                 reader.Close();
             }
 
             using (var stream = new FileStream(file1, FileMode.Append, FileAccess.Write))
             {
-                var utf8WithoutBom = new UTF8Encoding(true);
                 // GetBytes writes no preamble, so no byte-order mark lands in the middle of file1.
-                var bytes = utf8WithoutBom.GetBytes(skipFirstLine);
+                var bytes = new UTF8Encoding(true).GetBytes(rowsAfterHeader);
                 stream.Write(bytes, 0, bytes.Length);
                 stream.Flush();
                 stream.Close();

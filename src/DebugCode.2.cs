@@ -8,31 +8,31 @@ namespace VNConfigUtils
 {
     class DebugCode
     {
-        void CreateSQL(VNProject _project)
+        void CreateSQL(VNProject project)
         {
             // Query 32 is cloned so added conditions do not change the stored query.
-            ConditionExpressionCollection exceptsConditions = _project.Queries.Get(32).ConditionExpressions.Clone();
-            FolderCollection folders = new FolderCollection(_project);
+            ConditionExpressionCollection exceptsConditions = project.Queries.Get(32).ConditionExpressions.Clone();
+            FolderCollection folders = new FolderCollection(project);
             Folder fAUS = folders.Get(MqCenCore.ConfigurationItem.ConfigFolders.AzureUpdateSystem);
-            VNChoices modelChoice = _project.Lists.GetChoicesCtrl(Choices.MODEL).Choices;
+            VNChoices modelChoice = project.Lists.GetChoicesCtrl(Choices.MODEL).Choices;
             int[] modelIDs = modelChoice.GetIDs(MqCenCore.ConfigurationItem.Models.XBO);
             ConditionExpression recordColConditionExpr = new ConditionExpression(exceptsConditions, MqCenCore.Asset.Convention.INVENTORY_MODEL, modelIDs, OperatorType.In);
             exceptsConditions.Add(recordColConditionExpr);
             // Combines the model filter with the asset history folder condition and logs its text
             // before profiling SQL generation.
-            ConditionExpression subRecordomConditionExpr = new ConditionExpression(folders, VNFolder.FLD_FOLDER_ID, fAUS.Caption, OperatorType.In, exceptsConditions, MqCenCore.Asset.Convention.INVENTORY_ASSET_HISTORY);
-            MqEventLog.LogInformation("B:" + subRecordomConditionExpr.ExpressionText);
+            ConditionExpression subRecordConditionExpr = new ConditionExpression(folders, VNFolder.FLD_FOLDER_ID, fAUS.Caption, OperatorType.In, exceptsConditions, MqCenCore.Asset.Convention.INVENTORY_ASSET_HISTORY);
+            MqEventLog.LogInformation("B:" + subRecordConditionExpr.ExpressionText);
             Profiler pr = new Profiler();
             pr.Start("GetSQLStatement");
-            _project.Records.QueryEngine.GetSQLStatement(subRecordomConditionExpr.ConditionExpressions, null, QueryStyle.SQLNoOrderBy, true, null, 0, null, OrderDirection.Ascending);
+            project.Records.QueryEngine.GetSQLStatement(subRecordConditionExpr.ConditionExpressions, null, QueryStyle.SQLNoOrderBy, true, null, 0, null, OrderDirection.Ascending);
             pr.Stop();
         }
 
-        void CreateSQLStament(VNProject _project, Profiler profiler)
+        void CreateSQLStatement(VNProject project, Profiler profiler)
         {
-            ConditionExpressionCollection exceptsConditions = _project.Queries.Get(32).ConditionExpressions.Clone();
+            ConditionExpressionCollection exceptsConditions = project.Queries.Get(32).ConditionExpressions.Clone();
             profiler.Start("GetSQLStatement");
-            _project.Records.QueryEngine.GetSQLStatement(exceptsConditions, null, QueryStyle.SQLNoOrderBy, true, null, 0, null, OrderDirection.Ascending);
+            project.Records.QueryEngine.GetSQLStatement(exceptsConditions, null, QueryStyle.SQLNoOrderBy, true, null, 0, null, OrderDirection.Ascending);
             profiler.Stop();
         }
 

@@ -16,18 +16,18 @@ namespace VNConfigUtils
     /// </summary>
     class DebugCode
     {
-        void CreateSQL(VNProject _project)
+        void CreateSQL(VNProject project)
         {
         }
 
         /// <summary>
         /// Times only the GetSQLStatement call; the generated statement is discarded.
         /// </summary>
-        void CreateSQLStament(VNProject _project, Profiler profiler)
+        void CreateSQLStatement(VNProject project, Profiler profiler)
         {
-            var _qry = _project.Queries.Get(QryTemplate.GroupsGoogle).ConditionExpressions.Clone();
+            var conditions = project.Queries.Get(QryTemplate.GroupsGoogle).ConditionExpressions.Clone();
             profiler.Start("GetSQLStatement");
-           var sqlStatment =  _project.Records.QueryEngine.GetSQLStatement(_qry, null, QueryStyle.ReturnQueryResult, true,null, 0);
+           var sqlStatement =  project.Records.QueryEngine.GetSQLStatement(conditions, null, QueryStyle.ReturnQueryResult, true,null, 0);
             profiler.Stop();
         }
 
@@ -36,12 +36,12 @@ namespace VNConfigUtils
         /// </summary>
         public void Execute(MqCensusSessionCore session, bool debug)
         {
-            var gProject = session.Projects.Get(VNProject.ProjTemplate.Users);
-            var cfgMgr = new DtsFieldsMgr(gProject.Session, gProject);
+            var usersProject = session.Projects.Get(VNProject.ProjTemplate.Users);
+            var cfgMgr = new DtsFieldsMgr(usersProject.Session, usersProject);
 
             var setupParams = new SetupParams();
 
-            var setup = new UsersSetup(gProject);
+            var setup = new UsersSetup(usersProject);
             setup.Setup(setupParams);
         }
 

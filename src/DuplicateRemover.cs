@@ -46,10 +46,10 @@ namespace VNConfigUtils
                         int nID = MqCenUtils.IfNullL(row["nID"]);
                         // The original's ID is always the copy's ID minus 10000, as the query
                         // guarantees.
-                        int nID2 = nID - 10000;
+                        int originalID = nID - 10000;
                         // References must move to the original before the copy's definition is
                         // removed.
-                        fieldsMgr.UpdateFieldID(nID, nID2, true);
+                        fieldsMgr.UpdateFieldID(nID, originalID, true);
                         fieldsMgr.RemoveDefinition(nID);
                     }
                 }
@@ -73,12 +73,12 @@ namespace VNConfigUtils
                     foreach (DataRow row in ds.Tables[0].Rows)
                     {
                         int nID = MqCenUtils.IfNullL(row["nID"]);
-                        int nID2 = nID - 10000;
+                        int originalID = nID - 10000;
                         SQLStatementBuilder b = new SQLStatementBuilder();
                         // Fields placed on the copy tab are moved to the original before the tab
                         // row is deleted.
                         b.Start_Update(Field.TBL_DTS_FIELDS);
-                        b.AddUpdateSet(Field.FLD_TAB_ID, nID2);
+                        b.AddUpdateSet(Field.FLD_TAB_ID, originalID);
                         b.AddEqualCondition(Field.FLD_TAB_ID, nID);
                         _proj.DataStore(DataStoreType.Configuration).ExecuteScalar(b);
 

@@ -28,7 +28,7 @@ namespace VNConfigUtils
       fvc.Add(Asset.DtsFields.AssetType, (int)AssetType.LenovoN22);
       proj.Records.Update( new int[] { 10100, 10342 }, fvc);
 
-      AssetAutoAllocator aaa = new AssetAutoAllocator(proj);
+      AssetAutoAllocator allocator = new AssetAutoAllocator(proj);
       Asset a = proj.Session.AssetCollection.GetAsset(10002);
       // Only AssignAfterConsecutiveDays is set; other parameters keep their defaults. The same
       // object is reused for all four assets.
@@ -36,16 +36,16 @@ namespace VNConfigUtils
       {
         AssignAfterConsecutiveDays = 0
       };
-      aaa.AssignFromRecentUser(a, p);
+      allocator.AssignFromRecentUser(a, p);
 
       a = proj.Session.AssetCollection.GetAsset(10082);
-      aaa.AssignFromRecentUser(a, p);
+      allocator.AssignFromRecentUser(a, p);
 
       a = proj.Session.AssetCollection.GetAsset(10100);
-      aaa.AssignFromRecentUser(a, p);
+      allocator.AssignFromRecentUser(a, p);
 
       a = proj.Session.AssetCollection.GetAsset(10342);
-      aaa.AssignFromRecentUser(a, p);
+      allocator.AssignFromRecentUser(a, p);
     }
 
   }

@@ -9,14 +9,14 @@ namespace VNConfigUtils
     {
         public void CreateRule_AssignFromAssetTag(VNProject project)
         {
-            string sBusinessRuleId = Microsoft.VisualBasic.Interaction.InputBox("Enter the ID of the container asset that has the list of assets to assign from the Asset Tag field. ", "Container ID", "", -1, -1);
+            string containerIdText = Microsoft.VisualBasic.Interaction.InputBox("Enter the ID of the container asset that has the list of assets to assign from the Asset Tag field. ", "Container ID", "", -1, -1);
             // The typed text is converted to an ID, so whatever the user enters in the prompt
             // decides the container.
-            int containerId = MqCenUtils.IfNullL(sBusinessRuleId);
+            int containerId = MqCenUtils.IfNullL(containerIdText);
 
             // The returned container is used directly, so the ID must exist in this project.
-            VNRecord existingRule = project.Records.GetContainer(containerId);
-            existingRule.ExecuteRuleActions(123);
+            VNRecord container = project.Records.GetContainer(containerId);
+            container.ExecuteRuleActions(123);
         }
 
         

@@ -14,8 +14,8 @@ namespace VNConfigUtils
             // Cancelling the input box returns an empty string. The -1 positions leave the dialog
             // at its default place.
             int containerID = MqCenUtils.IfNullL(Interaction.InputBox("Enter the ID of the container asset that has the list of assets to assign from the Asset Tag field. ", "Container ID", "", -1, -1));
-            VNRecord cont = project.Records.GetContainer(containerID);
-            cont.ExecuteRuleActions(123);
+            VNRecord container = project.Records.GetContainer(containerID);
+            container.ExecuteRuleActions(123);
         }
     }
 }

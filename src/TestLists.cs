@@ -32,8 +32,7 @@ namespace VNConfigUtils
                     info.Conditions.ValueOfChoiceFieldsByName = false;
                     // Parameter IDs are dropped and the values are passed on as an array, in list
                     // order.
-                    var filteredVals = parameters.Select(p => p.Val);
-                    info.Conditions.ReplaceParameters(project, filteredVals.ToArray());
+                    info.Conditions.ReplaceParameters(project, parameters.Select(p => p.Val).ToArray());
                     info.AddRecordURL = true;
                     new ServiceCensusCore.ListGrid(project).GetXMLList(info);
                 }

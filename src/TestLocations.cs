@@ -17,7 +17,7 @@ namespace VNConfigUtils
                 f.CreateChoiceValIfMissing = true;
                 f.ExternalFieldName = "bla bla";
                 f.FieldID = MqCenCore.UserAccount.DtsFields.Location.ID;
-                VNDBUtils.Field fields = session.Projects.GetUsersProject().Fields.GetField(MqCenCore.UserAccount.DtsFields.Location);
+                VNDBUtils.Field locationField = session.Projects.GetUsersProject().Fields.GetField(MqCenCore.UserAccount.DtsFields.Location);
                 LocationBase locBase = new LocationBase();
                 locBase.Country = "";
                 locBase.City = "desk";
@@ -34,7 +34,7 @@ namespace VNConfigUtils
 
                 // The Location field of the users project is passed in. A null result means
                 // nothing matched.
-                VNLocation loc = session.Locations.FindBestMatchFromExternalLocation(locBase, fields, true);
+                VNLocation loc = session.Locations.FindBestMatchFromExternalLocation(locBase, locationField, true);
                 if (loc != null)
                 {
                     inf += loc.ResolveFullName();

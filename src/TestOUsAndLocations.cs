@@ -20,14 +20,14 @@ namespace VNConfigUtils
             VNProject resourcesProj = session.Projects.GetResourcesProject();
             VNRecord resourceRec = resourcesProj.Records.GetRecord(360, false);
             // All field sets are loaded for the first asset with this serial number.
-            Asset k = session.AssetCollection.FindFirstWithSerialNumber("S4NB115", 314, FieldsSetEnum.AllFieldsSet);
+            Asset asset = session.AssetCollection.FindFirstWithSerialNumber("S4NB115", 314, FieldsSetEnum.AllFieldsSet);
             // Only an asset that is available for assignment is assigned. In any other status
             // nothing changes.
-            if (k.Status == AssignmentStatus.Available_for_Assignment)
+            if (asset.Status == AssignmentStatus.Available_for_Assignment)
             {
                 // The asset goes to the built-in help desk analyst account.
-                UserAccount ua = session.UserAccounts.Get((int)MqCenCore.UserAccount.BuiltinUsers.HelpDesk_Analyst.ID);
-                k.Assign(ua, "");
+                UserAccount ua = session.UserAccounts.Get(MqCenCore.UserAccount.BuiltinUsers.HelpDesk_Analyst.ID);
+                asset.Assign(ua, "");
             }
         }
     }

@@ -183,8 +183,8 @@ namespace VNConfigUtils
         public bool TestCalculateChargeableCost()
         {
             MqCensusSessionCore session = this.GetSession();
-            ApplicationSetup hd = new ApplicationSetup();
-            hd.CreateChoiceTable_ChargeFormula(session);
+            ApplicationSetup setup = new ApplicationSetup();
+            setup.CreateChoiceTable_ChargeFormula(session);
             HDTicket t = new HDTicket(session.Projects.GetHelpDeskProject().Records.GetRecord(1, false));
             t.UpdateChargeableCost(100);
 

@@ -11,10 +11,10 @@ namespace VNConfigUtils
         public bool TestWorkTeamMembers(MqCensusSessionCore session)
         {
             bool ret = false;
-            VNProject resources = session.Projects.GetUsersProject();
-            UserAccount r = resources.Records.GetRecord(UserAccount.BuiltinUsers.Robert_Green.ID, false) as UserAccount;
-            string v = r.ResolveFormula(BuiltInMacro.BuildMacroName("work team members", "Team A"), null, 0, 0);
-            if (v == FilterFormula.BuildListOfIDs(new int[] { UserAccount.BuiltinUsers.Administrator.ID, UserAccount.BuiltinUsers.Brenda_Waters.ID, UserAccount.BuiltinUsers.Daniel_Ambler.ID, UserAccount.BuiltinUsers.Donald_Nathan.ID }))
+            VNProject usersProject = session.Projects.GetUsersProject();
+            UserAccount user = usersProject.Records.GetRecord(UserAccount.BuiltinUsers.Robert_Green.ID, false) as UserAccount;
+            string resolvedMembers = user.ResolveFormula(BuiltInMacro.BuildMacroName("work team members", "Team A"), null, 0, 0);
+            if (resolvedMembers == FilterFormula.BuildListOfIDs(new int[] { UserAccount.BuiltinUsers.Administrator.ID, UserAccount.BuiltinUsers.Brenda_Waters.ID, UserAccount.BuiltinUsers.Daniel_Ambler.ID, UserAccount.BuiltinUsers.Donald_Nathan.ID }))
                 ret = true;
             return ret;
         }

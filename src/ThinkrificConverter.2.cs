@@ -88,12 +88,12 @@ namespace VNConfigUtils
 
                 // Writing "a\results.csv" produces "a\results.txt". Passing false overwrites any
                 // existing file instead of appending.
-                StreamWriter freader = new StreamWriter(Path.ChangeExtension(file, ".txt"), false, UTF8Encoding.UTF8);
+                StreamWriter writer = new StreamWriter(Path.ChangeExtension(file, ".txt"), false, UTF8Encoding.UTF8);
 
-                freader.Write(result);
+                writer.Write(result);
 
-                freader.Flush();
-                freader.Close();
+                writer.Flush();
+                writer.Close();
             }
             catch (Exception ex)
             {

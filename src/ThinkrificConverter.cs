@@ -19,7 +19,7 @@ namespace VNConfigUtils
                 // Set when a "Question #" column other than a response is empty. The next kept
                 // column is then skipped and the flag cleared, so an empty question hides its
                 // response too. The flag is not reset at row end.
-                bool question = false;
+                bool skipNext = false;
                 DataTable dt = CSV.CSVFileToDataSet_DoNotUse(file, true);
                 if (dt != null)
                 {
@@ -29,14 +29,14 @@ namespace VNConfigUtils
                         {
                             if (!IsColumnToSkip(col.ColumnName))
                             {
-                                if (!question)
+                                if (!skipNext)
                                 {
                                     string val = MqCenUtils.IfNull(row[col.ColumnName]);
                                     if (col.ColumnName.IndexOf("Question #") >= 0)
                                     {
                                         if (string.IsNullOrEmpty(val) && col.ColumnName.IndexOf(".Response") < 0)
                                         {
-                                            question = true;
+                                            skipNext = true;
                                         }
                                         else
                                         {
@@ -45,7 +45,7 @@ namespace VNConfigUtils
                                             ret += col.ColumnName + " - ";
                                         }
                                     }
-                                    if (!question)
+                                    if (!skipNext)
                                     {
                                         if (col.ColumnName.IndexOf(".Response") >= 0)
                                         {
@@ -70,7 +70,7 @@ namespace VNConfigUtils
                                 }
                                 else
                                 {
-                                    question = false;
+                                    skipNext = false;
                                 }
                             }
                         }
