@@ -63,7 +63,7 @@ namespace VNConfigUtils
                         if (response.Contains("m_lngProjID=\"" + ((int)ProjectID.Assets).ToString()))
                         {
                             testIsOK = true;
-                            MqEventLog.LogInformation(string.Format("......test passed OK"));
+                            MqEventLog.LogInformation("......test passed OK");
                         }
                         else
                         {
